@@ -1,0 +1,4 @@
+namespace TALVITRO.CommonLibrary.Helpers
+{
+    public delegate void Func();
+}

@@ -1,0 +1,64 @@
+using System;
+using TALVITRO.CommonLibrary.Configuration;
+using TALVITRO.CommonLibrary.Context;
+using TALVITRO.CommonLibrary.Entities;
+using TALVITRO.CommonLibrary.Helpers;
+using TALVITRO.ProcessorAgent.Client;
+using TALVITRO.ProcessorAgent.PinPad;
+using TALVITRO.ProcessorAgent.BatchModel;
+
+
+namespace TALVITRO.ProcessorAgent.Reversal
+{
+    public class BatchManagerReversals:BatchHandler
+    {
+        private readonly ConfigurationAgentSettings _pConfigurationAgentSettings;        
+        private ClientServiceFactory _ClientServiceFactory;
+
+        public BatchManagerReversals(ConfigurationAgentSettings pConfigurationAgentSettings, ILog pLogger,int interval) : base(pLogger, new TimeSpan(0, 0, 0), new TimeSpan(23, 59, 59), interval, true)
+        {
+            this._pConfigurationAgentSettings = pConfigurationAgentSettings;            
+            this._ClientServiceFactory = new ClientServiceFactory(this._pConfigurationAgentSettings, pLogger);
+        }
+
+
+        protected override void ExecuteBatch()
+        {
+            try
+            {
+                foreach (var item in TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.GetReversals())
+                {
+                    var reversal = item.Value;
+                    if (reversal.transactionContext.TransactionID == AbstractTransactionContext.TransactionType.cashout ||
+                        reversal.transactionContext.TransactionID == AbstractTransactionContext.TransactionType.refund)
+                    {
+                        reversal.transactionContext.TransactionID = AbstractTransactionContext.TransactionType.refund;
+                        var transactionResult = _ClientServiceFactory.Get(reversal.transactionContext).ProcessTransaction(reversal.transactionContext, reversal.transactionResult);
+
+                        if (transactionResult.ResponseCode==ResponseCodesEnum.Succeeded.GetHashCode().ToString().PadLeft(2, '0') ||
+                            transactionResult.ResponseCode == ResponseCodesEnum.BadRoutingTableKey.GetHashCode().ToString().PadLeft(2, '0'))
+                        {
+                            TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.UnRegisterReversalHandler(reversal);
+                            break;
+                        }
+                    }
+                    else
+                    {
+                        TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.UnRegisterReversalHandler(reversal);
+                        break;
+                    }
+
+                }
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+
+        protected override string BatchName()
+        {
+            return "Batch Reversal";
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using TALVITRO.CommonLibrary.Configuration;
+using TALVITRO.CommonLibrary.Context;
+using TALVITRO.CommonLibrary.Helpers;
+
+namespace TALVITRO.ProcessorAgent.Reversal
+{
+    internal class ReversalPoolManager
+    {
+        private Dictionary<int, infoReversal> _items;        
+        private static ConfigurationSocketListener _configurationSocketServer;
+        private static ILog log;
+
+        private static ReversalPoolManager _instance = new ReversalPoolManager();
+
+        private ReversalPoolManager()
+        {
+            this._items = new Dictionary<int, infoReversal>();
+            _configurationSocketServer = ConfigurationAgentSettings.Instance.config.ConfigurationSocketListener;
+        }
+
+        
+        public static void RegisterReversalHandler(infoReversal h)
+        {
+            if (h.transactionContext != null && !string.IsNullOrEmpty(h.transactionContext.ConnectionId))
+            {
+                _instance._items.Add(int.Parse(h.transactionContext.ConnectionId), h);
+            }
+        }
+
+        public static void UnRegisterReversalHandler(infoReversal h)
+        {
+            _instance._items.Remove(int.Parse(h.transactionContext.ConnectionId));
+        }
+
+        public static bool IsEmpty()
+        {
+            return _instance._items.Count > 0 ? false : true;
+        }
+        public static Dictionary<int,infoReversal>  GetReversals()
+        {
+            return _instance._items;
+        }
+    }
+
+    public class infoReversal
+    {
+        public TransactionContext transactionContext { set; get; }
+        public TransactionResult transactionResult { set; get; }
+        public infoReversal() { }
+    }
+}

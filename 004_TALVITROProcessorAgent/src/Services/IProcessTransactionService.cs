@@ -1,0 +1,14 @@
+using TALVITRO.CommonLibrary.Context;
+using TALVITRO.CommonLibrary.Request;
+using TALVITRO.CommonLibrary.Transaction;
+
+namespace TALVITRO.ProcessorAgent.Services
+{
+    /// <summary>
+    /// Processes a single transaction context and returns the result for it.
+    /// </summary>
+    public interface IProcessTransactionService
+    {
+        TALVITRO.CommonLibrary.Context.TransactionResult Process(TransactionContext pTransactionContext);
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using TALVITRO.TransactionAPI.Context;
+using TALVITRO.TransactionAPI.Helpers;
+
+namespace TALVITRO.TransactionAPI
+{
+    /// <summary>
+    /// Esta clase es responsable de procesar las transacciones que llegan desde la API
+    /// </summary>
+    public class Processor : IDisposable
+    {
+        private readonly ConfigurationApiSettings _ConfigurationApiSettings;
+        private TransactionServiceSocketClient _ITransactionServiceClient;
+        public ILog _Logger;
+
+        public Processor(ConfigurationApiSettings pConfigurationApiSettings, ILog logger)
+        {
+            _ConfigurationApiSettings = pConfigurationApiSettings;
+            _Logger = logger;
+            Inicializer();
+        }
+
+        private void Inicializer()
+        {
+            // One socket client is created per Processor and reused; each call replaces its stored
+            // context, so concurrent calls on the same Processor share state.
+            _ITransactionServiceClient = new TransactionServiceSocketClient(_ConfigurationApiSettings, _Logger);
+        }
+
+        /// <summary>
+        /// Any exception from connect, send or receive is turned into a result with code 112
+        /// instead of propagating. If the failure happened before the client stored the context,
+        /// the catch itself dereferences a null context and throws.
+        /// </summary>
+        public TransactionResult ProcessTransaction(TransactionContext pTransactionContext)
+        {
+            try
+            {
+                _ITransactionServiceClient.ProcessTransaction(pTransactionContext);
+                // The returned result is the object the client set on the caller's context, or
+                // null when no complete message was parsed.
+                return _ITransactionServiceClient._TransactionContext.Result;
+            }
+            catch (Exception)
+            {
+                _ITransactionServiceClient._TransactionContext.Result = new TransactionResult("112");
+                _ITransactionServiceClient._TransactionContext.Result.ResponseCodeDescription = "ProcessorAgent no Responde";
+                _ITransactionServiceClient._TransactionContext.Result.ResponseCode = "112";
+                return _ITransactionServiceClient._TransactionContext.Result;
+            }
+        }
+
+
+        public void Dispose()
+        {
+        }
+    }
+}
