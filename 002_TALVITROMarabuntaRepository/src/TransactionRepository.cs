@@ -50,7 +50,7 @@ namespace TALVITRO.Marabunta.Repository
                 default:
                     // Any processing code other than the four above is rejected as critical,
                     // carrying the code along.
-                    throw new ProcessorAgentException("ProccesCode - No Found", ExceTipoSeveridad.Critica, pContext.ProcessingCode);
+                    throw new ProcessorAgentException("ProccesCode - No Found", ExceTipoSeveridad.ErrorSevere, pContext.ProcessingCode);
 			}
 		}
     }

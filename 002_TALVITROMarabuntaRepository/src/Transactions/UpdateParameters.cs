@@ -1,13 +1,13 @@
 using TALVITRO.CommonLibrary.Configuration;
 using TALVITRO.CommonLibrary.Context;
 using TALVITRO.CommonLibrary.Helpers;
+using TALVITRO.PinPadLibrary.Commands;
 using TALVITRO.PinPadLibrary.Control;
 
 namespace TALVITRO.Marabunta.Repository.Transactions
 {
     /// <summary>
-    /// Holds the shared transport, context, settings and log, but no step uses them; every step
-    /// just reports success.
+    /// Runs ParametersUpdateCommand on the shared transport; the later steps just report success.
     /// </summary>
     public class UpdateParameters : ITransaction
     {
@@ -24,12 +24,12 @@ namespace TALVITRO.Marabunta.Repository.Transactions
             _Log = pLog;
         }
 
-        /// <summary>
-        /// Sends nothing to the terminal and leaves the response code unset.
-        /// </summary>
         public bool Precomands(TransactionResult pResponse)
         {
-            return true;
+            var wResult = new ParametersUpdateCommand(_Transport).Execute(_Configuration, _Context);
+            pResponse.ResponseCode = wResult.CodeResult;
+            _Context.ResponseCode = wResult.CodeResult;
+            return wResult.CodeResult != null && wResult.CodeResult.Equals("00");
         }
 
         public bool Transaction(TransactionResult pResponse)

@@ -136,7 +136,7 @@ namespace TALVITRO.PinPadLibrary.Commands
             }
             // Refunds must finish with the second AC at TcSuccess, status text "2"; anything else
             // throws.
-            if (pTransactionContext.TransactionID == AbstractTransactionContext.TransactionType.Reembolso && !result.TransactionStatus.Equals(Convert.ToString((byte)SecondAcState.Ac2_TcSuccess)))
+            if (pTransactionContext.TransactionID == AbstractTransactionContext.TransactionType.ADQ_REPAYMENT && !result.TransactionStatus.Equals(Convert.ToString((byte)SecondAcState.Ac2_TcSuccess)))
             {
                 if(Transport.Logger != null) Transport.Logger.LogError("Trx not approved.");
                 throw new FinishTransactionException("Trx not approved.");

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using TALVITRO.CommonLibrary.Configuration;
 using TALVITRO.CommonLibrary.Context;
 using TALVITRO.CommonLibrary.PinPad;
@@ -10,5 +11,14 @@ namespace TALVITRO.PinPadLibrary.Control
     /// </summary>
     class PinPadTrxContext : AbstractTransactionContext
     {
+        public override List<IPinPadCommand> GetCommands()
+        {
+            return new List<IPinPadCommand>();
+        }
+
+        public override List<IPinPadCommand> GetCommands(TransactionResult lTransactionResult)
+        {
+            return new List<IPinPadCommand>();
+        }
     }
 }
