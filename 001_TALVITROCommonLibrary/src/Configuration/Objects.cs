@@ -193,6 +193,11 @@ namespace TALVITRO.CommonLibrary.Configuration
         protected static readonly Object padlock = new Object();
         protected ConfigurationAgentSettings()
         {
+            Load();
+        }
+
+        private void Load()
+        {
             string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + System.Configuration.ConfigurationSettings.AppSettings["PathConfig"] + System.Configuration.ConfigurationSettings.AppSettings["NameConfig"];
             try {
                 XmlSerializer deserializer = new XmlSerializer(typeof(Config));
@@ -240,9 +245,12 @@ namespace TALVITRO.CommonLibrary.Configuration
             }
         }
 
+        /// <summary>
+        /// Clears the settings and reads them back into this same object, so its holders see the
+        /// new values.
+        /// </summary>
         public void Clear()
         {
-            instance = null;
             this.PinpadTimeOut = 0;
             this.PinpadCOMPort = null;
             this.TALVITROIp = null;
@@ -250,6 +258,7 @@ namespace TALVITRO.CommonLibrary.Configuration
             this.AdquirenteIp = null;
             this.AdquirentePort = 0;
             this.Version = null;
+            Load();
         }
 
         private void StoreDataInCache(Config confiIn)
@@ -277,6 +286,7 @@ namespace TALVITRO.CommonLibrary.Configuration
                 IdTerminal = confiIn.AgentSettings.IdTerminal;
                 Tienda = confiIn.AgentSettings.Tienda;
                 Grupo = confiIn.AgentSettings.Grupo;
+                InternationalID = confiIn.AgentSettings.InternationalID;
 
                 Version = confiIn.AgentSettings.Version;
                 NameSpaceCommand = confiIn.AgentSettings.NameSpaceCommand;
