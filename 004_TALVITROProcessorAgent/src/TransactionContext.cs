@@ -138,7 +138,7 @@ namespace TALVITRO.ProcessorAgent
                     }
                     else
                     {
-                        throw new ProcessorAgentException("ProccesCode - No Found", ExceTipoSeveridad.Informativo, dictionaryData["ProccesCode"]);
+                        throw new ProcessorAgentException("ProccesCode - No Found", ExceTipoSeveridad.Informative, dictionaryData["ProccesCode"]);
                     }
                     Amount = decimal.Parse(dictionaryData["Amount"], CultureInfo.InvariantCulture);
 
@@ -167,7 +167,7 @@ namespace TALVITRO.ProcessorAgent
                             }
                             else
                             {
-                                throw new ProcessorAgentException("SKU - No Found", ExceTipoSeveridad.Informativo, _configuration.config.AgentSettings.NameParameterSkuClient);
+                                throw new ProcessorAgentException("SKU - No Found", ExceTipoSeveridad.Informative, _configuration.config.AgentSettings.NameParameterSkuClient);
                             }
                         }
                         else
@@ -185,7 +185,7 @@ namespace TALVITRO.ProcessorAgent
             {
                 // Only ProcessorAgentException is wrapped here with the raw message attached;
                 // parse errors such as FormatException propagate unwrapped.
-                throw new ProcessorAgentException("No se genero el contexto", ex, ExceTipoSeveridad.Error, DataDll);
+                throw new ProcessorAgentException("No se genero el contexto", ex, ExceTipoSeveridad.ErrorApp, DataDll);
             }
         }
 
@@ -296,25 +296,25 @@ namespace TALVITRO.ProcessorAgent
             {
                 if (dictionary.Count == 0)
                 {
-                    throw new ProcessorAgentException("ValidateInfo - 0 ", ExceTipoSeveridad.Informativo);
+                    throw new ProcessorAgentException("ValidateInfo - 0 ", ExceTipoSeveridad.Informative);
                 }
                 else
                 {
                     if (!dictionary.ContainsKey("ProccesCode"))
                     {
-                        throw new ProcessorAgentException("ValidateInfo - ProccesCode",ExceTipoSeveridad.Informativo);
+                        throw new ProcessorAgentException("ValidateInfo - ProccesCode",ExceTipoSeveridad.Informative);
                     }
                     if (!dictionary.ContainsKey("Reference"))
                     {
-                        throw new ProcessorAgentException("ValidateInfo - Reference", ExceTipoSeveridad.Informativo);
+                        throw new ProcessorAgentException("ValidateInfo - Reference", ExceTipoSeveridad.Informative);
                     }
                     if (!dictionary.ContainsKey("NoTicket"))
                     {
-                        throw new ProcessorAgentException("ValidateInfo - NoTicket", ExceTipoSeveridad.Informativo);
+                        throw new ProcessorAgentException("ValidateInfo - NoTicket", ExceTipoSeveridad.Informative);
                     }
                     if (!dictionary.ContainsKey("Amount"))
                     {
-                        throw new ProcessorAgentException("ValidateInfo - Amount", ExceTipoSeveridad.Informativo);
+                        throw new ProcessorAgentException("ValidateInfo - Amount", ExceTipoSeveridad.Informative);
                     }
 
                     isValid = true;
@@ -322,7 +322,7 @@ namespace TALVITRO.ProcessorAgent
             }
             catch (ProcessorAgentException ex)
             {
-                throw new ProcessorAgentException("ValidateInfo", ExceTipoSeveridad.Informativo);
+                throw new ProcessorAgentException("ValidateInfo", ExceTipoSeveridad.Informative);
             }
             return isValid;
         }
@@ -433,7 +433,7 @@ namespace TALVITRO.ProcessorAgent
             }
             catch (ProcessorAgentException ex)
             {
-                throw new ProcessorAgentException("No se genero el obtuvo el Sku", ex, ExceTipoSeveridad.Error, string.Empty);
+                throw new ProcessorAgentException("No se genero el obtuvo el Sku", ex, ExceTipoSeveridad.ErrorApp, string.Empty);
             }
             return sku;
         }

@@ -1,6 +1,8 @@
 using System;
 using TALVITRO.CommonLibrary.Configuration;
 using TALVITRO.CommonLibrary.Helpers;
+using TALVITRO.PinPadLibrary.Control;
+using TALVITRO.ProcessorAgent.PinPad;
 
 namespace TALVITRO.ProcessorAgent.BatchModel
 {
@@ -14,6 +16,23 @@ namespace TALVITRO.ProcessorAgent.BatchModel
             : base(pLogger, new TimeSpan(0, 0, 0), new TimeSpan(23, 59, 59), interval, true)
         {
 
+        }
+
+        /// <summary>
+        /// Opens the pinpad transport again when no pad was found on it.
+        /// </summary>
+        protected override void ExecuteBatch()
+        {
+            var transport = (Transport)PinPadManager.MainTransport;
+            if (transport != null && !transport.IsOpen())
+            {
+                transport.OpenPort();
+            }
+        }
+
+        protected override string BatchName()
+        {
+            return "Batch Initializer PinPad";
         }
     }
 }

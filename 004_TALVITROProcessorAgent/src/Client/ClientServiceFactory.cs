@@ -26,28 +26,28 @@ namespace TALVITRO.ProcessorAgent.Client
             ITransactionServiceClient clientService;
             switch (pTransactionContext.TransactionID)
             {
-                case AbstractTransactionContext.TransactionType.Sale:
+                case AbstractTransactionContext.TransactionType.ADQ_SALE:
                     clientService = new TransactionServiceBankSaleClient(_ConfigurationAgentSettings, _Logger);
                     break;
 
-                case AbstractTransactionContext.TransactionType.Cancellation:
+                case AbstractTransactionContext.TransactionType.ADQ_CANCELLATION:
                     clientService = new TransactionServiceBankCancellationClient(_ConfigurationAgentSettings, _Logger);
                     break;
 
-                case AbstractTransactionContext.TransactionType.Reverse:
+                case AbstractTransactionContext.TransactionType.ADQ_REVERSAL:
                     clientService = new TransactionServiceBankReverseClient(_ConfigurationAgentSettings, _Logger);
                     break;
 
-                case AbstractTransactionContext.TransactionType.Repayment:
+                case AbstractTransactionContext.TransactionType.ADQ_REPAYMENT:
                     clientService = new TransactionServiceBankRepaymentClient(_ConfigurationAgentSettings, _Logger);
                     break;
 
-                case AbstractTransactionContext.TransactionType.TestConnection:
+                case AbstractTransactionContext.TransactionType.ADQ_TEST_CONNECTION:
                     clientService = new TransactionServiceBankTestConnectionClient(_ConfigurationAgentSettings, _Logger);
                     break;    
 
-                // Card-range lookups currently get the same client as the connection test.
-                case AbstractTransactionContext.TransactionType.TransactionCardBin:
+                // The transport key exchange is an 0800 like the connection test.
+                case AbstractTransactionContext.TransactionType.GET_TRANSPORT_KEY:
                     clientService = new TransactionServiceBankTestConnectionClient(_ConfigurationAgentSettings, _Logger);
                     break;
 

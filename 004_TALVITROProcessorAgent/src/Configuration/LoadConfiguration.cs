@@ -69,8 +69,8 @@ namespace TALVITRO.ProcessorAgent.Configuration
         public void ReadConfiguration()
         {
             System.Console.WriteLine("Read Configuration");
-            // Clears the shared singleton before reading it back, so every holder of Instance sees
-            // the reloaded values.
+            // Clears the shared singleton and reads it back in place, so every holder of Instance
+            // sees the reloaded values.
             ConfigurationAgentSettings.Instance.Clear();
             Settings = ConfigurationAgentSettings.Instance;
             pLogger.LogInfo("Se inicializo la configuración versión:" + Settings.Version);

@@ -42,5 +42,14 @@ namespace TALVITRO.ProcessorAgent.ExpirationModel
         {
             OnMessageExpired();
         }
+
+        /// <summary>
+        /// The handlers carry no transaction, so the event's arguments name none.
+        /// </summary>
+        private void OnMessageExpired()
+        {
+            if (this.MessageExpiredEvent != null)
+                this.MessageExpiredEvent(this, new TransactionExpiredEventArgs(null));
+        }
     }
 }

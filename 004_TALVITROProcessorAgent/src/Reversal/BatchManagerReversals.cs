@@ -29,14 +29,14 @@ namespace TALVITRO.ProcessorAgent.Reversal
                 foreach (var item in TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.GetReversals())
                 {
                     var reversal = item.Value;
-                    if (reversal.transactionContext.TransactionID == AbstractTransactionContext.TransactionType.cashout ||
-                        reversal.transactionContext.TransactionID == AbstractTransactionContext.TransactionType.refund)
+                    if (reversal.transactionContext.TransactionID == AbstractTransactionContext.TransactionType.ADQ_SALE ||
+                        reversal.transactionContext.TransactionID == AbstractTransactionContext.TransactionType.ADQ_REVERSAL)
                     {
-                        reversal.transactionContext.TransactionID = AbstractTransactionContext.TransactionType.refund;
+                        reversal.transactionContext.TransactionID = AbstractTransactionContext.TransactionType.ADQ_REVERSAL;
                         var transactionResult = _ClientServiceFactory.Get(reversal.transactionContext).ProcessTransaction(reversal.transactionContext, reversal.transactionResult);
 
-                        if (transactionResult.ResponseCode==ResponseCodesEnum.Succeeded.GetHashCode().ToString().PadLeft(2, '0') ||
-                            transactionResult.ResponseCode == ResponseCodesEnum.BadRoutingTableKey.GetHashCode().ToString().PadLeft(2, '0'))
+                        if (transactionResult.ResponseCode==ResponseCodesEnum.Autorizado.GetHashCode().ToString().PadLeft(2, '0') ||
+                            transactionResult.ResponseCode == ResponseCodesEnum.TramaNoValida.GetHashCode().ToString().PadLeft(2, '0'))
                         {
                             TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.UnRegisterReversalHandler(reversal);
                             break;

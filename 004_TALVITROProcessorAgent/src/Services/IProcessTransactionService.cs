@@ -1,6 +1,4 @@
 using TALVITRO.CommonLibrary.Context;
-using TALVITRO.CommonLibrary.Request;
-using TALVITRO.CommonLibrary.Transaction;
 
 namespace TALVITRO.ProcessorAgent.Services
 {

@@ -3,13 +3,11 @@ using System;
 using System.Collections.Generic;
 using TALVITRO.CommonLibrary.Context;
 using TALVITRO.CommonLibrary.PinPad;
-using TALVITRO.CommonLibrary.Parameters;
 using TALVITRO.CommonLibrary.Entities;
 using TALVITRO.CommonLibrary.Helpers;
 using TALVITRO.ProcessorAgent.PinPad;
 using TALVITRO.ProcessorAgent.Client;
 using TALVITRO.TransactionLibrary.Communication;
-using TALVITRO.CommonLibrary.Exceptions;
 using TALVITRO.ProcessorAgent.Reversal;
 
 namespace TALVITRO.ProcessorAgent.Services
@@ -43,7 +41,7 @@ namespace TALVITRO.ProcessorAgent.Services
             try
             {
                 
-                if (pTransactionContext.TransactionID == AbstractTransactionContext.TransactionType.cashout && !TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.IsEmpty())
+                if (pTransactionContext.TransactionID == AbstractTransactionContext.TransactionType.ADQ_SALE && !TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.IsEmpty())
                 {
                     if (this._Logger != null)
                     {

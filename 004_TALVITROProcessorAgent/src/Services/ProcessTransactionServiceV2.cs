@@ -3,13 +3,11 @@ using TALVITRO.Marabunta.Repository;
 using System;
 using TALVITRO.CommonLibrary.Context;
 using TALVITRO.CommonLibrary.PinPad;
-using TALVITRO.CommonLibrary.Parameters;
 using TALVITRO.CommonLibrary.Entities;
 using TALVITRO.CommonLibrary.Helpers;
 using TALVITRO.ProcessorAgent.PinPad;
 using TALVITRO.ProcessorAgent.Client;
 using TALVITRO.TransactionLibrary.Communication;
-using TALVITRO.CommonLibrary.Exceptions;
 using TALVITRO.ProcessorAgent.Reversal;
 using TALVITRO.Marabunta.Repository.Transactions;
 

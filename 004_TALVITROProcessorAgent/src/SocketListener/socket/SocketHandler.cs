@@ -1,7 +1,6 @@
 using TALVITRO.CommonLibrary.Configuration;
 using TALVITRO.CommonLibrary.Context;
 using TALVITRO.CommonLibrary.CustomException;
-using TALVITRO.CommonLibrary.Exceptions;
 using TALVITRO.CommonLibrary.Helpers;
 using TALVITRO.ProcessorAgent.Services;
 using TALVITRO.ProcessorAgent.SocketListener.net;
@@ -262,7 +261,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             catch (ProcessorAgentException ex)
             {
                 pIsoResponseMessage = new TransactionResult() { CodeResult = "99", ResponseMessage = ex.Message };
-                throw new ProcessorAgentException("SocketHandler - ProcessValidMessage", ex, ExceTipoSeveridad.TRANSACCION_TERMINADA, Encoding.ASCII.GetString(trama));
+                throw new ProcessorAgentException("SocketHandler - ProcessValidMessage", ex, ExceTipoSeveridad.ErrorApp, Encoding.ASCII.GetString(trama));
             }
             finally
             {
