@@ -50,6 +50,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener
                 socketHandler.ProcessTransaction.Add(_ProcessTransactionV2);
 
                 SocketPoolManager.RegisterSocketHandler(socketHandler);
+                socketHandler.BeginReceive();
 
                 // The next accept is started only after this connection is registered; an
                 // exception earlier in this block skips it, and no further clients are accepted.

@@ -42,10 +42,18 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             _inactivityTimer.Start();
             _remoteEndPoint = _socket.RemoteEndPoint.ToString();
 
-            _socket.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, ReceiveData, null);
             this.log = pLog;
 
             ProcessTransaction = new List<IProcessTransactionService>();
+        }
+
+        /// <summary>
+        /// Starts reading the till's messages; called once the handler has its services and is
+        /// registered, so that its answer can be sent.
+        /// </summary>
+        public void BeginReceive()
+        {
+            _socket.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, ReceiveData, null);
         }
 
         public int SocketConnectionId => _connectionId;
