@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -180,31 +181,31 @@ namespace TALVITRO.Tests
             string original = File.ReadAllText(config);
             try
             {
-                File.WriteAllText(config, original.Replace("Version=\"1.0\"", "Version=\"1.0-recarga\""));
-                WaitForLog("versión:1.0-recarga");
+                WriteAndWaitForReload(config, original.Replace("Version=\"1.0\"", "Version=\"1.0-recarga\""), "versión:1.0-recarga");
             }
             finally
             {
-                File.WriteAllText(config, original);
+                WriteAndWaitForReload(config, original, "versión:1.0");
             }
-            WaitForLog("versión:1.0");
 
             Assert.Equal("00", Send("650000", 12.50m, "Servicio:LUZ").ResponseCode);
         }
 
-        private static void WaitForLog(string pText)
+        private static void WriteAndWaitForReload(string pConfig, string pContent, string pLogLine)
         {
+            long logged = new FileInfo(RunningAgent.AgentLog).Length;
+            File.WriteAllText(pConfig, pContent);
             for (int i = 0; i < 300; i++)
             {
-                using (var reader = new StreamReader(new FileStream(RunningAgent.AgentLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                using (var log = new FileStream(RunningAgent.AgentLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    string[] lines = reader.ReadToEnd().TrimEnd().Split('\n');
-                    if (lines[lines.Length - 1].Contains(pText) || (lines.Length > 1 && lines[lines.Length - 2].Contains(pText)))
+                    log.Position = logged;
+                    if (new StreamReader(log).ReadToEnd().Split('\n').Any(line => line.TrimEnd().EndsWith(pLogLine)))
                         return;
                 }
                 Thread.Sleep(100);
             }
-            Assert.Fail("El log no muestra " + pText);
+            Assert.Fail("El log no muestra " + pLogLine);
         }
 
         [Fact]
