@@ -11,4 +11,7 @@ AGENT="$PWD/004_TALVITROProcessorAgent/bin/Debug/net48"
 nohup mono stubs/Hosts/bin/Debug/net48/TALVITRO.StandInHosts.exe > /tmp/TALVITRO.StandInHosts.log 2>&1 &
 echo $! > /tmp/TALVITRO.StandInHosts.pid
 [ "$1" != hosts ] || exit 0
-unshare -m sh -c "[ ! -e /dev/ttyS0 ] || mount --bind /dev/null /dev/ttyS0; exec mono-service -l:/tmp/TALVITRO.ProcessorAgent.lock -d:'$AGENT' '$AGENT/TALVITRO.ProcessorAgent.exe'"
+# A lock left by an agent that was killed outright keeps mono-service from starting.
+LOCK=/tmp/TALVITRO.ProcessorAgent.lock
+[ ! -f $LOCK ] || kill -0 "$(cat $LOCK)" 2>/dev/null || rm -f $LOCK
+unshare -m sh -c "[ ! -e /dev/ttyS0 ] || mount --bind /dev/null /dev/ttyS0; exec mono-service -l:$LOCK -d:'$AGENT' '$AGENT/TALVITRO.ProcessorAgent.exe'"
