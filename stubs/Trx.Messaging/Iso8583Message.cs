@@ -37,16 +37,14 @@ namespace Trx.Messaging.Iso8583
 
             var bitmap = new bool[129];
             foreach (var number in present.Keys)
+            {
                 bitmap[number] = true;
-            bool secondary = false;
-            foreach (var number in present.Keys)
-                if (number > 64)
-                    secondary = true;
-            bitmap[1] = secondary;
+                bitmap[1] |= number > 64;
+            }
 
             var text = new StringBuilder(MessageTypeIdentifier.ToString("D4"));
             text.Append(BitmapToHex(bitmap, 1));
-            if (secondary)
+            if (bitmap[1])
                 text.Append(BitmapToHex(bitmap, 65));
             foreach (var field in present)
                 text.Append(field.Value.Length.ToString("D3")).Append(field.Value);
