@@ -15,6 +15,7 @@ namespace TALVITRO.Tests
             var context = new TransactionContext(Payment + "Servicio:AGUA|", Support.Settings());
 
             Assert.Equal(AbstractTransactionContext.TransactionType.TALVITRO_PDS, context.TransactionID);
+            Assert.Equal("650000", context.ProcessingCode);
             Assert.Equal(12.50m, context.Amount);
             Assert.Equal(5, context.NoTicket);
             Assert.Equal("484", context.CurrencyCode);

@@ -127,6 +127,7 @@ namespace TALVITRO.ProcessorAgent
 
                 if (validateInfo(dictionaryData))
                 {
+                    ProcessingCode = dictionaryData["ProccesCode"];
 
                     // The ProccesCode from the message is matched against the configured
                     // transactions; no match is reported as ProcessorAgentException.
