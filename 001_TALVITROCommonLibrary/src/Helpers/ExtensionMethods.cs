@@ -81,8 +81,8 @@ namespace TALVITRO.CommonLibrary.Helpers
         }
         public static byte[] DecimalToBCD(this Decimal pDecimal)
         {
-            var cents = (UInt32)(pDecimal * 100) % 100;
-            var lValue = (UInt64)(UInt32)(pDecimal);
+            var cents = (Int64)(pDecimal * 100) % 100;
+            var lValue = (Int64)(pDecimal);
             if ((lValue < 0) || (lValue > 9999999999))
                 throw new ArgumentOutOfRangeException("value");
             List<byte> rBCD = new List<byte>();
@@ -122,7 +122,7 @@ namespace TALVITRO.CommonLibrary.Helpers
                 table[i] = word;
             }
             UInt32 crc = 0xffffffff;
-            for (int ii = pOffset; ii < pCount; ii++)
+            for (int ii = pOffset; ii < pOffset + pCount; ii++)
             {
                 crc = table[((int)crc & 0xff) ^ pDatos[ii]] ^ (crc / 0x100);
             }
@@ -185,8 +185,8 @@ namespace TALVITRO.CommonLibrary.Helpers
         }
         public static bool IsEqual(this byte[] pArraySource, byte[] pArrayCompare,int length,int juH)
         {
-            if (pArraySource.Length < length) return false;
-            if (pArrayCompare.Length < length) return false;
+            if (pArraySource.Length < juH + length) return false;
+            if (pArrayCompare.Length < juH + length) return false;
             for (int i = juH; i < juH+length; i++)
                 if (pArraySource[i] != pArrayCompare[i]) return false;
             return true;

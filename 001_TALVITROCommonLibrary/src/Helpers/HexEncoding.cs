@@ -150,7 +150,7 @@ namespace TALVITRO.CommonLibrary.Helpers
             string value = string.Empty;
             foreach (char c in data)
             {
-                value += ((int)c).ToString("X");
+                value += ((int)c).ToString("X2");
             }
             return value;
         }
@@ -178,7 +178,7 @@ namespace TALVITRO.CommonLibrary.Helpers
             }
             if (hex.Length < 3)
             {
-                return new byte[] { (byte)(int.Parse(hex) & 0xFF) };
+                return new byte[] { (byte)(int.Parse(hex, System.Globalization.NumberStyles.HexNumber) & 0xFF) };
             }
             int byteCount = hex.Length;
             int odd = 0;

@@ -20,7 +20,7 @@ namespace TALVITRO.CommonLibrary.Helpers
 
         void ILog.LogWarning(string pString)
         {
-            log.Debug(pString);
+            log.Warn(pString);
         }
     }
 }

@@ -23,7 +23,11 @@ namespace TALVITRO.CommonLibrary.Helpers
 
         private void Exec(object stateInfo)
         {
-            this._ExecFunction();
+            try
+            {
+                this._ExecFunction();
+            }
+            catch { }
             try
             {
 
