@@ -109,13 +109,14 @@ namespace TALVITRO.PinPadLibrary.Commands
                     {                     
 
                         // Bank cards return key serial, crypto block and EMV tags, and the ticket
-                        // gets the PAN unmasked.
+                        // gets the PAN masked but for its last four digits.
                         _TransactionResult.KeySerialNumber = _CommandResponse.GetByteArrayTag(KEYSERIALNUMBER).Hex2Ascii();
                         _TransactionResult.EncryptionBlock = _CommandResponse.GetByteArrayTag(CRYPTOBLOCK);
                         _TransactionResult.EMVTags = _CommandResponse.GetByteArrayTag(EMV_TAGS_LIST);
                         _TransactionResult.IsEMVTransaction = _CommandResponse.GetBooleanTag(IS_EMV);
 
-                        _TransactionResult.Ticket.Add("PAN", _CommandResponse.GetStringTag(PRIMARYACCOUNTNUMBER));
+                        if (!string.IsNullOrEmpty(_TransactionResult.PrimaryAccountNumber))
+                            _TransactionResult.Ticket.Add("PAN", _TransactionResult.PrimaryAccountNumber.Substring(_TransactionResult.PrimaryAccountNumber.Length - 4, 4).PadLeft(8, '*'));
                         _TransactionResult.Ticket.Add("Tarjetahabiente", _CommandResponse.GetStringTag(CARDHOLDERNAME));
                     }
                     

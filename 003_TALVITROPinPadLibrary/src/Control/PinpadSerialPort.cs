@@ -55,8 +55,7 @@ namespace TALVITRO.PinPadLibrary.Control
         }
 
         /// <summary>
-        /// Open failures are swallowed; callers must check IsOpen afterwards. Free runs even if the
-        /// open failed.
+        /// Open failures are swallowed; callers must check IsOpen afterwards.
         /// </summary>
         public void Open()
         {
@@ -64,11 +63,11 @@ namespace TALVITRO.PinPadLibrary.Control
             {
                 if (!_serialPort.IsOpen)
                     _serialPort.Open();
+                Free();
             }
             catch
             {
             }
-            Free();
         }
 
         public bool IsOpen { get { return _serialPort.IsOpen; } }

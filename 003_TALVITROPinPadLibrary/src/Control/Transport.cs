@@ -121,6 +121,7 @@ namespace TALVITRO.PinPadLibrary.Control
             // No port answered; the caller treats an empty name as no pad.
             if(String.IsNullOrEmpty(request))
             {
+                _serialPort = null;
                 return String.Empty;
             }
             _serialPort.Close();
