@@ -81,13 +81,14 @@ namespace TALVITRO.Tests
             using (var host = new FakeHost(r => r.Fields.Contains(102) && Field(r, 102) == "9990001000" ? Answer(r, 39, "00", 38, "111") : null))
             {
                 _Settings.TALVITROPort = host.Port;
-                var result = new TransactionServiceTALVITROClient(_Settings, null).ProcessTransaction(Payment(), null);
+                var result = new TransactionServiceTALVITROClient(_Settings, null).ProcessTransaction(Payment(), new TransactionResult { PinpadSerialNumber = "12345678" });
 
                 Assert.Equal("00", result.ResponseCode);
                 Assert.Equal("111", result.AuthorizationNumber);
                 Assert.Equal(2, host.Requests.Count);
-                foreach (int field in new[] { 7, 12, 13 })
+                foreach (int field in new[] { 7, 12, 13, 41 })
                     Assert.Equal(Field(host.Requests[0], field), Field(host.Requests[1], field));
+                Assert.Equal("12345678", Field(host.Requests[0], 41));
             }
         }
 

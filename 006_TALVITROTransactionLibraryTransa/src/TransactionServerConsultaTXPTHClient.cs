@@ -108,9 +108,8 @@ namespace TALVITRO.TransactionLibrary.Transactions
             }
             if (pTransactionCommandResult != null && !string.IsNullOrEmpty(pTransactionCommandResult.PinpadSerialNumber))
             {
-                // Keeps the last 9 characters of the serial; a serial shorter than 9 makes
-                // Substring throw.
-                isoRequest.Fields.Add(41, pTransactionCommandResult.PinpadSerialNumber.Substring(pTransactionCommandResult.PinpadSerialNumber.Length - 9));
+                // Keeps the last 9 characters of the serial, all of a shorter one.
+                isoRequest.Fields.Add(41, pTransactionCommandResult.PinpadSerialNumber.Substring(Math.Max(0, pTransactionCommandResult.PinpadSerialNumber.Length - 9)));
             }
             else if (_ConfigurationAgentSettings != null && !string.IsNullOrEmpty(_ConfigurationAgentSettings.IdTerminal))
             {

@@ -100,13 +100,13 @@ namespace TALVITRO.TransactionLibrary.Transactions
 
             isoRequest.Fields.Add(24, _ConfigurationAgentSettings.InternationalID);
 
-            // "%y" gives the two-digit year; its last digit plus the day of year, right-padded
-            // with zeros to 12 minus the ticket length, is followed by the ticket number to make a
-            // 12-character reference.
+            // "%y" gives the two-digit year; its last digit plus the day of year in three digits,
+            // right-padded with zeros to 12 minus the ticket length, is followed by the ticket
+            // number to make a 12-character reference.
             string refnum = auxDateTime.ToString("%y");
-            // Example: year 2024, day 45, ticket 789 gives "445" padded to "445000000" plus "789"
-            // = "445000000789". A ticket longer than 9 digits makes the reference longer than 12.
-            refnum = refnum[1] + auxDateTime.DayOfYear.ToString();
+            // Example: year 2024, day 45, ticket 789 gives "4045" padded to "404500000" plus "789"
+            // = "404500000789". A ticket longer than 8 digits makes the reference longer than 12.
+            refnum = refnum[1] + auxDateTime.DayOfYear.ToString("000");
             refnum = refnum.PadRight(12 - pTransactionContext.NoTicket.ToString().Length, '0');
             isoRequest.Fields.Add(37, refnum + pTransactionContext.NoTicket);
             #endregion

@@ -99,10 +99,11 @@ namespace TALVITRO.TransactionLibrary.Transactions
 
             isoRequest.Fields.Add(24, _ConfigurationAgentSettings.InternationalID);
 
-            // Reference is the last year digit plus the day of year, zero-padded, then the ticket
-            // number; for example year 2024, day 45, ticket 789 gives "445000000789".
+            // Reference is the last year digit plus the day of year in three digits, zero-padded,
+            // then the ticket number; for example year 2024, day 45, ticket 789 gives
+            // "404500000789".
             string refnum = auxDateTime.ToString("%y");
-            refnum = refnum[1] + auxDateTime.DayOfYear.ToString();
+            refnum = refnum[1] + auxDateTime.DayOfYear.ToString("000");
             refnum = refnum.PadRight(12 - pTransactionContext.NoTicket.ToString().Length, '0');
             isoRequest.Fields.Add(37, refnum + pTransactionContext.NoTicket);
             #endregion

@@ -74,14 +74,13 @@ namespace TALVITRO.TransactionLibrary.Transactions
             }
             transactionBankMessageReq.Fields.Add(24, _ConfigurationAgentSettings.InternationalID);
             // The retrieval reference is the last digit of the year, then the day of the year,
-            // padded with zeros and followed by the ticket number, for 12 characters in total. For
-            // example, on day 45 of 2024 with ticket 123, "4" + "45" is padded to "445000000" and
-            // then "123" is appended, giving "445000000123".
+            // in three digits, padded with zeros and followed by the ticket number, for 12 characters
+            // in total. For example, on day 45 of 2024 with ticket 123, "4" + "045" is padded to
+            // "404500000" and then "123" is appended, giving "404500000123".
             var date = localDate.ToString("%y");
-            date = date[1] + localDate.DayOfYear.ToString();
-            // When the day of the year has three digits and the ticket has more than eight digits,
-            // the prefix is already longer than the pad width, and the reference exceeds 12
-            // characters.
+            date = date[1] + localDate.DayOfYear.ToString("000");
+            // When the ticket has more than eight digits, the prefix is already longer than the pad
+            // width, and the reference exceeds 12 characters.
             date = date.PadRight((12 - pTransactionContext.NoTicket.ToString().Length), '0');
             transactionBankMessageReq.Fields.Add(37, date + pTransactionContext.NoTicket);
 

@@ -63,9 +63,9 @@ namespace TALVITRO.TransactionLibrary.Transactions
             transactionBankMessageReq.Fields.Add(13, localDate.ToString("MMdd"));
 
             // This reference is built the same way as in the sale flow: last digit of the year,
-            // day of the year, zero padding, then the ticket number.
+            // day of the year in three digits, zero padding, then the ticket number.
             var date = localDate.ToString("%y");
-            date = date[1] + localDate.DayOfYear.ToString();
+            date = date[1] + localDate.DayOfYear.ToString("000");
             date = date.PadRight((12 - pTransactionContext.NoTicket.ToString().Length), '0');
 
             transactionBankMessageReq.Fields.Add(37, date + pTransactionContext.NoTicket);

@@ -118,9 +118,9 @@ namespace TALVITRO.TransactionLibrary.Transactions
 
             if (pTransactionCommandResult != null && !String.IsNullOrEmpty(pTransactionCommandResult.PinpadSerialNumber))
             {
-                // This host uses the last nine characters of the serial, not eight as the acquirer
-                // does.
-                transactionTALVITROMessageReq.Fields.Add(41, pTransactionCommandResult.PinpadSerialNumber.Substring(pTransactionCommandResult.PinpadSerialNumber.Length - 9));
+                // This host uses the last nine characters of the serial (all of a shorter one), not
+                // eight as the acquirer does.
+                transactionTALVITROMessageReq.Fields.Add(41, pTransactionCommandResult.PinpadSerialNumber.Substring(Math.Max(0, pTransactionCommandResult.PinpadSerialNumber.Length - 9)));
             }
             else if (_ConfigurationAgentSettings != null && !String.IsNullOrEmpty(_ConfigurationAgentSettings.IdTerminal))
             {
@@ -202,6 +202,7 @@ namespace TALVITRO.TransactionLibrary.Transactions
             }
             catch (Exception)
             {
+                socket_cliente.Disconnect();
                 try
                 {
                     // The fallback query gets the exact date and time strings that were sent, so
