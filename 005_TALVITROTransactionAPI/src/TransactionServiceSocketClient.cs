@@ -34,9 +34,16 @@ namespace TALVITRO.TransactionAPI
             _TransactionContext = transactionContext;
             // A fresh buffer per call drops bytes left over from a previous transaction.
             _buffer = new byte[DEFAULT_BUFFER_SIZE];
-            Send();
-            ReceiveData();
-            Disconnect();
+            _bytesRead = 0;
+            try
+            {
+                Send();
+                ReceiveData();
+            }
+            finally
+            {
+                Disconnect();
+            }
         }
 
         /// <summary>
@@ -119,14 +126,22 @@ namespace TALVITRO.TransactionAPI
             do
             {
                 index = -1;
-                // A single Receive may return a partial message; the code does not loop to
-                // accumulate until the header length is reached.
-                _bytesRead = _buffer != null ? _socket.Receive(_buffer, _buffer.Length, SocketFlags.None) : 0;
-                // Fewer than 2 bytes, including 0 on peer close, returns without setting a Result.
+                // Bytes carried from the last frame are read first; received ones go after them
+                // until the header's length has arrived.
+                if (_bytesRead < 2 || _bytesRead < Convert.ToInt32(_buffer[0]) * 256 + Convert.ToInt32(_buffer[1]))
+                {
+                    Int32 lReceived = _socket.Receive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None);
+                    // 0 on peer close returns without setting a further Result.
+                    if (lReceived == 0)
+                    {
+                        return;
+                    }
+                    _bytesRead += lReceived;
+                }
                 if (_bytesRead < 2)
                 {
                     // No se tiene el tamaño del mensaje.
-                    return;
+                    continue;
                 }
                 // Big-endian two-byte length that counts the whole frame: header, payload and end
                 // byte. Example: 0x00 0x0A means a 10-byte frame.
@@ -140,7 +155,11 @@ namespace TALVITRO.TransactionAPI
                 }
 
                 // When fewer bytes than the header length have arrived, index stays -1 and the
-                // loop ends with no result.
+                // loop receives more, in a buffer that holds the whole frame.
+                if (mensajeLength > _buffer.Length)
+                {
+                    Array.Resize(ref _buffer, mensajeLength);
+                }
                 if (_bytesRead >= mensajeLength)
                 {
                     // si se tienen los catracteres de final entonces se estan recibiendo todos los caracteres del mensaje
@@ -148,14 +167,10 @@ namespace TALVITRO.TransactionAPI
                     {
                         index = mensajeLength - 1;
                     }
-                    else // No terminó de ser enviado el mensaje completo. 
+                    else // El caracter de fin no está donde indica el encabezado.
                     {
-                        // One more receive is performed here, but its data is discarded and the
-                        // method returns without a result.
-                        _buffer = new Byte[DEFAULT_BUFFER_SIZE];
-                        _bytesRead = 0;
-                        _socket.Receive(_buffer, _buffer.Length, SocketFlags.None);
-                        return;
+                        _Logger.LogInfo("No es un mensaje valido, error al procesar los datos recibidos del Switch");
+                        throw new ApplicationException("No es un mensaje valido, error al procesar los datos recibidos del Switch");
                     }
                 }
 
@@ -164,8 +179,7 @@ namespace TALVITRO.TransactionAPI
                     var _buticos = new byte[index + 1];
                     Buffer.BlockCopy(_buffer, 0, _buticos, 0, index + 1);
                     // Bytes beyond the first frame are carried to the start of a new buffer, and
-                    // the loop repeats only if they exist. Those bytes are fed back in as if
-                    // freshly received, but the next Receive overwrites them.
+                    // the loop repeats only if they exist; they are read as the next frame.
                     if (_bytesRead > index + 1)
                     {
                         var _mensajesRestantesLote = new byte[_bytesRead - (index + 1)];
@@ -183,7 +197,7 @@ namespace TALVITRO.TransactionAPI
                     ProcessCompletedMessages(_buticos);
                 }
             }
-            while ((index >=0) && _bytesRead > 0);
+            while ((index < 0) || _bytesRead > 0);
         }
 
         /// <summary>

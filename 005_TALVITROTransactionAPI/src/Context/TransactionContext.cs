@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -57,10 +58,9 @@ namespace TALVITRO.TransactionAPI.Context
             s.Append("Reference:").Append(Reference).Append("|");
             s.Append("ProccesCode:").Append(ProccesCode).Append("|");
             s.Append("NoTicket:").Append(NoTicket).Append("|");
-            // Decimals are formatted with the current culture, so the decimal separator depends on
-            // the machine's regional settings.
-            s.Append("Amount:").Append(Amount).Append("|");
-            s.Append("AdditionalAmount:").Append(AdditionalAmount).Append("|");
+            // Decimals are written with a dot, whatever the machine's regional settings.
+            s.Append("Amount:").Append(Amount.ToString(CultureInfo.InvariantCulture)).Append("|");
+            s.Append("AdditionalAmount:").Append(AdditionalAmount.ToString(CultureInfo.InvariantCulture)).Append("|");
             if (PrivateData != null)
             {
                 // A null dictionary value makes Trim throw. Keys or values containing ':' or '|'

@@ -19,9 +19,9 @@ namespace TALVITRO.TransactionAPI.Context
 
                 foreach (string item in response.TrimEnd('|').Split('|'))
                 {
-                    // Only the text before the second ':' is kept, so a value containing ':' is
-                    // truncated; a duplicate key throws and stops parsing.
-                    string[] aux = item.Split(':');
+                    // The value is all the text after the first ':'; a duplicate key throws and
+                    // stops parsing.
+                    string[] aux = item.Split(new[] { ':' }, 2);
                     dicRes.Add(aux[0], aux[1]);
                 }
 
