@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using TALVITRO.CommonLibrary.Context;
 using TALVITRO.CommonLibrary.CustomException;
 using TALVITRO.ProcessorAgent;
@@ -20,6 +22,22 @@ namespace TALVITRO.Tests
             Assert.Equal(5, context.NoTicket);
             Assert.Equal("484", context.CurrencyCode);
             Assert.Equal("7500000000028", context.SkuServicio);
+        }
+
+        [Fact]
+        public void AmountsAreReadWithADotInAnyCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("es-ES");
+            try
+            {
+                Assert.Equal(0.50m, new TransactionContext(Payment.Replace("AdditionalAmount:0", "AdditionalAmount:0.50") + "Servicio:AGUA|", Support.Settings()).AdditionalAmount);
+                Assert.Equal(0.50m, new TransactionContext(Support.Settings(), "ProccesCode:0644|AdditionalAmount:0.50|").AdditionalAmount);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

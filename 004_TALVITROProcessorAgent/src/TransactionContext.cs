@@ -30,7 +30,7 @@ namespace TALVITRO.ProcessorAgent
             // without ':' makes data[1] throw, and a repeated key makes Add throw.
             foreach (string item in DataDll.TrimEnd('|').Split('|'))
             {
-                string[] data = item.Split(':');
+                string[] data = item.Split(new[] { ':' }, 2);
 
                 dictionaryData.Add(data[0], data[1]);
             }
@@ -56,9 +56,8 @@ namespace TALVITRO.ProcessorAgent
 
             if (dictionaryData.ContainsKey("AdditionalAmount"))
             {
-                // AdditionalAmount and NoTicket use the current culture, so their decimal
-                // separator depends on the service account's locale.
-                AdditionalAmount = decimal.Parse(dictionaryData["AdditionalAmount"]);
+                // AdditionalAmount is read the same way.
+                AdditionalAmount = decimal.Parse(dictionaryData["AdditionalAmount"], CultureInfo.InvariantCulture);
             }
 
             if (dictionaryData.ContainsKey("NoTicket"))
@@ -120,7 +119,7 @@ namespace TALVITRO.ProcessorAgent
 
                 foreach (string item in DataDll.TrimEnd('|').Split('|'))
                 {
-                    string[] data = item.Split(':');
+                    string[] data = item.Split(new[] { ':' }, 2);
 
                     dictionaryData.Add(data[0], data[1]);
                 }
@@ -147,7 +146,7 @@ namespace TALVITRO.ProcessorAgent
 
                     if (dictionaryData.ContainsKey("AdditionalAmount"))
                     {
-                        AdditionalAmount = decimal.Parse(dictionaryData["AdditionalAmount"]);
+                        AdditionalAmount = decimal.Parse(dictionaryData["AdditionalAmount"], CultureInfo.InvariantCulture);
                     }
                     NoTicket = int.Parse(dictionaryData["NoTicket"]);
                     Referencia = dictionaryData["Reference"];

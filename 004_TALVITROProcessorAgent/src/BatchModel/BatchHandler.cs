@@ -71,8 +71,8 @@ namespace TALVITRO.ProcessorAgent.BatchModel
                 {
                     if (_enable)
                     {
-                        // Stopping first keeps a long batch from overlapping the next tick; if the
-                        // batch throws, the timer is not restarted here.
+                        // Stopping first keeps a long batch from overlapping the next tick; the
+                        // timer starts again even if the batch throws.
                         _batchManagerTimer.Stop();
                         ExecuteBatch();
                         // Lanzo el evento
@@ -81,12 +81,16 @@ namespace TALVITRO.ProcessorAgent.BatchModel
                         {
                             handler(this, EventArgs.Empty);
                         }
-                        _batchManagerTimer.Start();
                     }
                 }
                 catch (Exception ex)
                 {
                     _logger.LogError(ex.ToString());
+                }
+                finally
+                {
+                    if (_enable)
+                        _batchManagerTimer.Start();
                 }
             }
         }

@@ -24,7 +24,9 @@ namespace TALVITRO.ProcessorAgent.Reversal
         {
             if (h.transactionContext != null && !string.IsNullOrEmpty(h.transactionContext.ConnectionId))
             {
-                _instance._items.Add(int.Parse(h.transactionContext.ConnectionId), h);
+                // A reversal already pending on the connection is kept.
+                if (!_instance._items.ContainsKey(int.Parse(h.transactionContext.ConnectionId)))
+                    _instance._items.Add(int.Parse(h.transactionContext.ConnectionId), h);
             }
         }
 

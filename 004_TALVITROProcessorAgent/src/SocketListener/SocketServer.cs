@@ -32,8 +32,8 @@ namespace TALVITRO.ProcessorAgent.SocketListener
             _listeningSocket.Bind(endpoint);
             // Up to 1000 pending connections may queue before new ones are refused.
             _listeningSocket.Listen(1000);
-            _listeningSocket.BeginAccept(new AsyncCallback(OnSocketConnected), _listeningSocket);
             _configurationSocketServer = ConfigurationAgentSettings.Instance.config.ConfigurationSocketListener;
+            _listeningSocket.BeginAccept(new AsyncCallback(OnSocketConnected), _listeningSocket);
         }
 
         private void OnSocketConnected(IAsyncResult ar)
@@ -42,6 +42,9 @@ namespace TALVITRO.ProcessorAgent.SocketListener
             {
                 Socket baseSocket = (Socket)ar.AsyncState;
                 Socket termSocket = baseSocket.EndAccept(ar);
+                // The next accept starts before this connection is set up, so a failure setting
+                // it up does not stop the server from accepting clients.
+                baseSocket.BeginAccept(new AsyncCallback(OnSocketConnected), baseSocket);
 
                 SocketHandler socketHandler = new SocketHandler(termSocket, ConnectionIdFactory.CreateNew(), _configurationSocketServer, log);
                 // Order matters if the handler tries services in list order: V1 is added before
@@ -52,9 +55,6 @@ namespace TALVITRO.ProcessorAgent.SocketListener
                 SocketPoolManager.RegisterSocketHandler(socketHandler);
                 socketHandler.BeginReceive();
 
-                // The next accept is started only after this connection is registered; an
-                // exception earlier in this block skips it, and no further clients are accepted.
-                baseSocket.BeginAccept(new AsyncCallback(OnSocketConnected), baseSocket);
                 log.LogWarning(
                     $"Socket Cliente {socketHandler.SocketConnectionId} conectado para recibir transacciones. " +
                     $"Total de sockets registrados: {socketHandler.SocketConnectionId}. " +

@@ -26,7 +26,6 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
         private readonly int _connectionId;
         private readonly string _remoteEndPoint;
         private readonly ILog log;
-        private IProcessTransactionService _ProcessTransaction;
 
         public List<IProcessTransactionService> ProcessTransaction { get; set; }
 
@@ -53,7 +52,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
         /// </summary>
         public void BeginReceive()
         {
-            _socket.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, ReceiveData, null);
+            _socket.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, ReceiveDataCallback, null);
         }
 
         public int SocketConnectionId => _connectionId;
@@ -69,7 +68,14 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                 log.LogWarning(string.Format("El cliente <{0}>, {1} ha cerrado la conexion.", SocketConnectionId, _remoteEndPoint));
                 if (_socket != null)
                 {
-                    _socket.Shutdown(SocketShutdown.Both);
+                    // A reset connection throws on Shutdown; it is closed all the same.
+                    try
+                    {
+                        _socket.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (SocketException)
+                    {
+                    }
                     _socket.Close();
                 }
                 _socket = null;
@@ -78,6 +84,23 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             catch (Exception ex)
             {
                 this.log.LogError(ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// A socket closed or reset while the data is read ends the connection here, so that no
+        /// exception leaves the I/O callback.
+        /// </summary>
+        private void ReceiveDataCallback(IAsyncResult ar)
+        {
+            try
+            {
+                ReceiveData(ar);
+            }
+            catch (Exception ex)
+            {
+                this.log.LogError(ex.ToString());
+                this.Disconnect();
             }
         }
 
@@ -114,7 +137,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                 if (_bytesRead < 2)
                 {
                     // not enough bytes for even the header 
-                    _socket.BeginReceive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None, ReceiveData, null);
+                    _socket.BeginReceive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None, ReceiveDataCallback, null);
                     return;
                 }
 
@@ -127,7 +150,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                         log.LogError(msgError);
                         _buffer = new byte[DEFAULT_BUFFER_SIZE];
                         _bytesRead = 0;
-                        _socket.BeginReceive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None, ReceiveData, null);
+                        _socket.BeginReceive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None, ReceiveDataCallback, null);
                         return;
                     }
                     if (_bytesRead >= lenHeader)
@@ -142,7 +165,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                             log.LogError(msgError);
                             _buffer = new byte[DEFAULT_BUFFER_SIZE];
                             _bytesRead = 0;
-                            _socket.BeginReceive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None, ReceiveData, null);
+                            _socket.BeginReceive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None, ReceiveDataCallback, null);
                             return;
                         }
                     }
@@ -154,7 +177,13 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                 }
                 else
                 {
-                    indexOfEndMessage = _bytesRead - 1;
+                    // Without an end character the frame is the header's length plus its two
+                    // bytes; a shorter read waits for the rest.
+                    int lenHeader = (Convert.ToInt32(_buffer[0]) * 256) + Convert.ToInt32(_buffer[1]);
+                    if (_bytesRead >= lenHeader + 2)
+                    {
+                        indexOfEndMessage = lenHeader + 1;
+                    }
                 }
 
                 if (indexOfEndMessage >= 0)
@@ -195,7 +224,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             }
             while (indexOfEndMessage >= 0 && _bytesRead > 0);
 
-            _socket.BeginReceive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None, ReceiveData, null);
+            _socket.BeginReceive(_buffer, _bytesRead, _buffer.Length - _bytesRead, SocketFlags.None, ReceiveDataCallback, null);
 
         }
 
@@ -226,8 +255,10 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                     {
                         ProcessValidMessage(ClearValidMessage(trama));
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    {
+                        this.log.LogError(ex.ToString());
+                    }
                 }
                 else
                 {
@@ -240,6 +271,8 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
         {
             TransactionResult pIsoResponseMessage = new TransactionResult();
             TransactionContext transactionContext = new TransactionContext();
+            // Each message keeps its own service, as messages of one connection run at once.
+            IProcessTransactionService processTransaction;
             try
             {
 
@@ -247,7 +280,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                 {
                     transactionContext = new TransactionContext(System.Text.Encoding.ASCII.GetString(trama), ConfigurationAgentSettings.Instance);
                     transactionContext.ConnectionId = _connectionId.ToString();
-                    _ProcessTransaction = this.ProcessTransaction[0];
+                    processTransaction = this.ProcessTransaction[0];
 
 
                 }
@@ -255,10 +288,10 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                 {
                     transactionContext = new TransactionContext(ConfigurationAgentSettings.Instance, System.Text.Encoding.ASCII.GetString(trama));
                     transactionContext.ConnectionId = _connectionId.ToString();
-                    _ProcessTransaction = this.ProcessTransaction[1];
+                    processTransaction = this.ProcessTransaction[1];
 
                 }
-                pIsoResponseMessage = _ProcessTransaction.Process(transactionContext) ?? new TransactionResult();
+                pIsoResponseMessage = processTransaction.Process(transactionContext) ?? new TransactionResult();
                 pIsoResponseMessage.Ticket = transactionContext.Ticket;
                 pIsoResponseMessage.ResponseCode = transactionContext.ResponseCode;
                 pIsoResponseMessage.ResponseMessage = transactionContext.ResponseMessage;
@@ -321,10 +354,17 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                 this.log.LogInfo(string.Format("La conexion <{0}>, {1} se ha cerrado por inactividad.", this.SocketConnectionId, this._remoteEndPoint));
                 if (_socket != null)
                 {
-                    _socket.Shutdown(SocketShutdown.Both);
+                    try
+                    {
+                        _socket.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (SocketException)
+                    {
+                    }
                     _socket.Close();
                 }
                 this._socket = null;
+                SocketPoolManager.UnRegisterSocketHandler(this);
             }
             catch (Exception ex)
             {

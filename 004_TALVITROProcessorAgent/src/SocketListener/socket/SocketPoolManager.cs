@@ -125,12 +125,12 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             short len;
             if (_configurationSocketServer.ExistsCharacterEndMessage)
             {
-                bytes = new byte[lenBd + 3];
+                bytes = new byte[messageInBytes.Length + 1];
                 len = Convert.ToInt16((lenBd + 1));
             }
             else
             {
-                bytes = new byte[lenBd + 2];
+                bytes = new byte[messageInBytes.Length];
                 len = Convert.ToInt16(lenBd);
             }
 
@@ -146,7 +146,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
 
             for (int i = 0; i < messageInBytes.Length; i++)
             {
-                bytes[i + 2] = messageInBytes[i];
+                bytes[i] = messageInBytes[i];
             }
             if (_configurationSocketServer.ExistsCharacterEndMessage)
             {
