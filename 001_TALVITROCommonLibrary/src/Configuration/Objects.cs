@@ -196,7 +196,11 @@ namespace TALVITRO.CommonLibrary.Configuration
             Load();
         }
 
-        private void Load()
+        /// <summary>
+        /// Reads the files into this same object; a file that cannot be read leaves the values it
+        /// had.
+        /// </summary>
+        public void Load()
         {
             string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + System.Configuration.ConfigurationSettings.AppSettings["PathConfig"] + System.Configuration.ConfigurationSettings.AppSettings["NameConfig"];
             try {

@@ -69,9 +69,9 @@ namespace TALVITRO.ProcessorAgent.Configuration
         public void ReadConfiguration()
         {
             System.Console.WriteLine("Read Configuration");
-            // Clears the shared singleton and reads it back in place, so every holder of Instance
-            // sees the reloaded values.
-            ConfigurationAgentSettings.Instance.Clear();
+            // Reads the shared singleton back in place, so every holder of Instance sees the
+            // reloaded values, and none sees them cleared while the files are read.
+            ConfigurationAgentSettings.Instance.Load();
             Settings = ConfigurationAgentSettings.Instance;
             pLogger.LogInfo("Se inicializo la configuración versión:" + Settings.Version);
         }
@@ -96,8 +96,7 @@ namespace TALVITRO.ProcessorAgent.Configuration
             }
             catch (Exception exception)
             {
-                // A failed reload only reaches the console and keeps the settings left after
-                // Clear.
+                // A failed reload only reaches the console and keeps the settings read before.
                 System.Console.WriteLine(exception);
             }
             finally
