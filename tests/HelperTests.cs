@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using TALVITRO.CommonLibrary.Helpers;
 using Xunit;
 
@@ -29,6 +31,21 @@ namespace TALVITRO.Tests
         {
             Assert.Equal(new byte[] { 0x50, 0x00, 0x00, 0x00, 0x25 }, 50000000.25m.DecimalToBCD());
             Assert.Throws<ArgumentOutOfRangeException>(() => (-1m).DecimalToBCD());
+        }
+
+        [Fact]
+        public void AmountFieldHasNoSeparatorInAnyCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("es-ES");
+            try
+            {
+                Assert.Equal("000000001250", 12.50m.format_amount());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -152,7 +152,7 @@ namespace TALVITRO.CommonLibrary.Helpers
         /// <returns></returns>
         public static string format_amount(this decimal monto)
         {
-            return monto.ToString("0000000000.00").Replace(".", "");
+            return monto.ToString("0000000000.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", "");
         }
         /// <summary>
         /// Convierte Cantidad de Monto de en Bytes  'String A Float'
