@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.Threading;
 using TALVITRO.TransactionAPI;
 using TALVITRO.TransactionAPI.Context;
-using TALVITRO.TransactionAPI.Helpers;
 using Xunit;
 
 namespace TALVITRO.Tests
@@ -76,13 +75,6 @@ namespace TALVITRO.Tests
 
     public class AgentTests : IClassFixture<RunningAgent>
     {
-        private class NoLog : ILog
-        {
-            public void LogInfo(string pString) { }
-            public void LogError(string pString) { }
-            public void LogWarning(string pString) { }
-        }
-
         private static TransactionResult Send(int pPort, string pCode, decimal pAmount, params string[] pPrivateData)
         {
             var context = new TransactionContext { ProccesCode = pCode, Reference = "123456", NoTicket = 5, Amount = pAmount, PrivateData = new Dictionary<string, string>() };

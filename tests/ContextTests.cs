@@ -1,5 +1,3 @@
-using System.Globalization;
-using System.Threading;
 using TALVITRO.CommonLibrary.Context;
 using TALVITRO.CommonLibrary.CustomException;
 using TALVITRO.ProcessorAgent;
@@ -27,17 +25,11 @@ namespace TALVITRO.Tests
         [Fact]
         public void AmountsAreReadWithADotInAnyCulture()
         {
-            var culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("es-ES");
-            try
+            Support.InCulture("es-ES", () =>
             {
                 Assert.Equal(0.50m, new TransactionContext(Payment.Replace("AdditionalAmount:0", "AdditionalAmount:0.50") + "Servicio:AGUA|", Support.Settings()).AdditionalAmount);
                 Assert.Equal(0.50m, new TransactionContext(Support.Settings(), "ProccesCode:0644|AdditionalAmount:0.50|").AdditionalAmount);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
+            });
         }
 
         [Fact]

@@ -1,7 +1,5 @@
 using System;
-using System.Globalization;
 using System.Linq;
-using System.Threading;
 using TALVITRO.CommonLibrary.Helpers;
 using Xunit;
 
@@ -36,16 +34,7 @@ namespace TALVITRO.Tests
         [Fact]
         public void AmountFieldHasNoSeparatorInAnyCulture()
         {
-            var culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("es-ES");
-            try
-            {
-                Assert.Equal("000000001250", 12.50m.format_amount());
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
+            Support.InCulture("es-ES", () => Assert.Equal("000000001250", 12.50m.format_amount()));
         }
 
         [Fact]

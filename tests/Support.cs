@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -49,6 +50,23 @@ namespace TALVITRO.Tests
         }
 
         /// <summary>
+        /// Runs pAction under the culture named, as on a machine with those regional settings.
+        /// </summary>
+        public static void InCulture(string pName, Action pAction)
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(pName);
+            try
+            {
+                pAction();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        /// <summary>
         /// A port on 127.0.0.1 where nothing listens.
         /// </summary>
         public static int FreePort()
@@ -59,6 +77,16 @@ namespace TALVITRO.Tests
             listener.Stop();
             return port;
         }
+    }
+
+    /// <summary>
+    /// The till's log, silent.
+    /// </summary>
+    class NoLog : TALVITRO.TransactionAPI.Helpers.ILog
+    {
+        public void LogInfo(string pString) { }
+        public void LogError(string pString) { }
+        public void LogWarning(string pString) { }
     }
 
     /// <summary>

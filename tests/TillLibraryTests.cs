@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -7,20 +6,12 @@ using System.Text;
 using System.Threading;
 using TALVITRO.TransactionAPI;
 using TALVITRO.TransactionAPI.Context;
-using TALVITRO.TransactionAPI.Helpers;
 using Xunit;
 
 namespace TALVITRO.Tests
 {
     public class TillLibraryTests
     {
-        private class NoLog : ILog
-        {
-            public void LogInfo(string pString) { }
-            public void LogError(string pString) { }
-            public void LogWarning(string pString) { }
-        }
-
         private static byte[] Frame(string pText)
         {
             var bytes = new byte[pText.Length + 3];
@@ -80,16 +71,7 @@ namespace TALVITRO.Tests
         [Fact]
         public void AmountsAreWrittenWithADotInAnyCulture()
         {
-            var culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("es-ES");
-            try
-            {
-                Assert.Contains("|Amount:12.50|AdditionalAmount:0.5|", new TransactionContext { Amount = 12.50m, AdditionalAmount = 0.5m }.ToString());
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
+            Support.InCulture("es-ES", () => Assert.Contains("|Amount:12.50|AdditionalAmount:0.5|", new TransactionContext { Amount = 12.50m, AdditionalAmount = 0.5m }.ToString()));
         }
     }
 }
