@@ -249,12 +249,9 @@ namespace TALVITRO.CommonLibrary.Configuration
             }
         }
 
-        /// <summary>
-        /// Clears the settings and reads them back into this same object, so its holders see the
-        /// new values.
-        /// </summary>
         public void Clear()
         {
+            instance = null;
             this.PinpadTimeOut = 0;
             this.PinpadCOMPort = null;
             this.TALVITROIp = null;
@@ -262,7 +259,6 @@ namespace TALVITRO.CommonLibrary.Configuration
             this.AdquirenteIp = null;
             this.AdquirentePort = 0;
             this.Version = null;
-            Load();
         }
 
         private void StoreDataInCache(Config confiIn)
