@@ -25,8 +25,9 @@ namespace TALVITRO.ProcessorAgent.Reversal
             if (h.transactionContext != null && !string.IsNullOrEmpty(h.transactionContext.ConnectionId))
             {
                 // A reversal already pending on the connection is kept.
-                if (!_instance._items.ContainsKey(int.Parse(h.transactionContext.ConnectionId)))
-                    _instance._items.Add(int.Parse(h.transactionContext.ConnectionId), h);
+                int connectionId = int.Parse(h.transactionContext.ConnectionId);
+                if (!_instance._items.ContainsKey(connectionId))
+                    _instance._items.Add(connectionId, h);
             }
         }
 
