@@ -89,7 +89,7 @@ namespace TALVITRO.CommonLibrary.Helpers
             var longs = lValue.ToString("D").Length;
             longs += longs % 2;
             var bcdStr = lValue.ToString("D" + longs);
-            rBCD.AddRange(TALVITRO.CommonLibrary.Helpers.ExtensionMethods.Ascii2Hex(bcdStr));
+            rBCD.AddRange(bcdStr.Ascii2Hex());
             rBCD.Add((byte)(((cents / 10) << 4) | (cents % 10)));
             return rBCD.ToArray();
         }
@@ -183,11 +183,11 @@ namespace TALVITRO.CommonLibrary.Helpers
                 if (pArraySource[i] != pArrayCompare[i]) return false;
             return true;
         }
-        public static bool IsEqual(this byte[] pArraySource, byte[] pArrayCompare,int length,int juH)
+        public static bool IsEqual(this byte[] pArraySource, byte[] pArrayCompare,int length,int pOffset)
         {
-            if (pArraySource.Length < juH + length) return false;
-            if (pArrayCompare.Length < juH + length) return false;
-            for (int i = juH; i < juH+length; i++)
+            if (pArraySource.Length < pOffset + length) return false;
+            if (pArrayCompare.Length < pOffset + length) return false;
+            for (int i = pOffset; i < pOffset+length; i++)
                 if (pArraySource[i] != pArrayCompare[i]) return false;
             return true;
         }

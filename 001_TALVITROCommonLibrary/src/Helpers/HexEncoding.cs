@@ -165,7 +165,7 @@ namespace TALVITRO.CommonLibrary.Helpers
             foreach (char c in asciiString)
             {
                 int tmp = c;
-                hex += String.Format("{0:x2}", (uint)Convert.ToUInt32(tmp.ToString()));
+                hex += String.Format("{0:x2}", Convert.ToUInt32(tmp.ToString()));
             }
             return hex;
         }
@@ -271,8 +271,7 @@ namespace TALVITRO.CommonLibrary.Helpers
         public static byte[] GetBytesToSend(string szData)
         {
             int iLenData = System.Text.Encoding.ASCII.GetByteCount(szData);
-            byte[] arrBytes = null;
-            arrBytes = new byte[iLenData + 3];
+            byte[] arrBytes = new byte[iLenData + 3];
             Int16 iLenMsg = Convert.ToInt16(iLenData + 3);
             arrBytes[0] = Convert.ToByte(iLenMsg / 256);
             arrBytes[1] = Convert.ToByte(iLenMsg % 256);
