@@ -39,9 +39,8 @@ namespace TALVITRO.PinPadLibrary.Control
         {
             try
             {
-                var port = String.Empty;
                 // Probing sets CommandCounter and InitialKeyStatus as a side effect.
-                port = GetSerialPort();
+                var port = GetSerialPort();
                 _serialPort = null;
                 if (!String.IsNullOrEmpty(port))
                     _serialPort = new PinpadSerialPort(port, pBaudRate, pParity, pStopBits, pDataBits);
@@ -70,8 +69,7 @@ namespace TALVITRO.PinPadLibrary.Control
         {
             try
             {
-                var port = String.Empty;
-                port = GetSerialPort();
+                var port = GetSerialPort();
                 if (!String.IsNullOrEmpty(port))
                 {
                     _serialPort = new PinpadSerialPort(port);
@@ -91,7 +89,7 @@ namespace TALVITRO.PinPadLibrary.Control
         private string GetSerialPort()
         {
             var ports = System.IO.Ports.SerialPort.GetPortNames();
-            string request = null;
+            string pinpadPort = null;
             var echoCommand = new PinPadCommand(new byte[] { 0x90, 0x02 });
             var settings = ConfigurationAgentSettings.Instance;
             var settingsContext = new PinPadTrxContext();
@@ -110,7 +108,7 @@ namespace TALVITRO.PinPadLibrary.Control
                     {
                         InitialKeyStatus = response.GetBooleanTag(0x55);
                         CommandCounter = response.GetIntegerTag(0x56);
-                        request = port;
+                        pinpadPort = port;
                         _serialPort.Close();
                         break;
                     }
@@ -119,13 +117,13 @@ namespace TALVITRO.PinPadLibrary.Control
             }
 
             // No port answered; the caller treats an empty name as no pad.
-            if(String.IsNullOrEmpty(request))
+            if(String.IsNullOrEmpty(pinpadPort))
             {
                 _serialPort = null;
                 return String.Empty;
             }
             _serialPort.Close();
-            return request;
+            return pinpadPort;
         }
 
         /// <summary>
@@ -244,7 +242,7 @@ namespace TALVITRO.PinPadLibrary.Control
             buffer.AddRange(ExtensionMethods.GetCRC32(buffer.ToArray()));
             _serialPort.Write(buffer.ToArray(), 0, buffer.Count);
             // True only if the single byte received within the timeout is ACK.
-            return (_serialPort.Read(timeout)==(byte)ControlCodesAscii.ACK)?true:false;
+            return _serialPort.Read(timeout) == (byte)ControlCodesAscii.ACK;
         }
 
         private CommandResponse Parser(List<byte> pBytesMessage, PinPadCommand pCommand)
