@@ -206,7 +206,6 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                     }
 
                     ProcessCompletedMessageDelegate processCompletedMessageDelegate = ProcessCompletedMessages;
-                    var buffer = completedMessage;
                     processCompletedMessageDelegate.BeginInvoke(completedMessage, (ar1) =>
                     {
                         try
@@ -217,7 +216,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                         {
 
                             this.log.LogError(ex.ToString());
-                            SocketPoolManager.SendResponseToClient(SocketConnectionId, (System.Text.Encoding.ASCII.GetString(buffer)), buffer);
+                            SocketPoolManager.SendResponseToClient(SocketConnectionId, System.Text.Encoding.ASCII.GetString(completedMessage), completedMessage);
                         }
                     }, null);
                 }
@@ -269,7 +268,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
 
         private void ProcessValidMessage(byte[] trama)
         {
-            TransactionResult pIsoResponseMessage = new TransactionResult();
+            TransactionResult transactionResult = new TransactionResult();
             TransactionContext transactionContext = new TransactionContext();
             // Each message keeps its own service, as messages of one connection run at once.
             IProcessTransactionService processTransaction;
@@ -291,24 +290,24 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                     processTransaction = this.ProcessTransaction[1];
 
                 }
-                pIsoResponseMessage = processTransaction.Process(transactionContext) ?? new TransactionResult();
-                pIsoResponseMessage.Ticket = transactionContext.Ticket;
-                pIsoResponseMessage.ResponseCode = transactionContext.ResponseCode;
-                pIsoResponseMessage.ResponseMessage = transactionContext.ResponseMessage;
-                pIsoResponseMessage.AuthorizationNumber = transactionContext.AuthorizationNumber;
+                transactionResult = processTransaction.Process(transactionContext) ?? new TransactionResult();
+                transactionResult.Ticket = transactionContext.Ticket;
+                transactionResult.ResponseCode = transactionContext.ResponseCode;
+                transactionResult.ResponseMessage = transactionContext.ResponseMessage;
+                transactionResult.AuthorizationNumber = transactionContext.AuthorizationNumber;
                 
 
             }
             catch (ProcessorAgentException ex)
             {
-                pIsoResponseMessage = new TransactionResult() { CodeResult = "99", ResponseMessage = ex.Message };
+                transactionResult = new TransactionResult() { CodeResult = "99", ResponseMessage = ex.Message };
                 throw new ProcessorAgentException("SocketHandler - ProcessValidMessage", ex, ExceTipoSeveridad.ErrorApp, Encoding.ASCII.GetString(trama));
             }
             finally
             {
                 //Enviar respuesta al POS con el mensaje recibido
-                pIsoResponseMessage.ResponseCodeDescription=ConfigurationAgentSettings.Instance.ResponseCode.GetDescription(pIsoResponseMessage.ResponseCode);
-                SocketPoolManager.SendResponseToClient(pIsoResponseMessage, _connectionId.ToString());
+                transactionResult.ResponseCodeDescription=ConfigurationAgentSettings.Instance.ResponseCode.GetDescription(transactionResult.ResponseCode);
+                SocketPoolManager.SendResponseToClient(transactionResult, _connectionId.ToString());
             }
             log.LogInfo(System.Text.Encoding.ASCII.GetString(trama));
         }

@@ -31,7 +31,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             _instance._items.Remove(h.SocketConnectionId);
         }
 
-        public static void SendResponseToClient(TransactionResult messageIsoPt, string ConnectionId)
+        public static void SendResponseToClient(TransactionResult transactionResult, string ConnectionId)
         {
             int connectionId = int.Parse(ConnectionId);
             SocketHandler h = null;
@@ -44,7 +44,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
                 return;
             }
 
-            string szData = messageIsoPt.ConvertToResponse();
+            string szData = transactionResult.ConvertToResponse();
 
             byte[] bufferResp = CommonLibrary.Helpers.HexEncoding.GetBytesToSend(szData);
 
@@ -110,7 +110,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             }
             if (_configurationSocketServer.ExistsCharacterEndMessage)
             {
-                bytes[bytes.Length - 1] = Convert.ToByte(3);
+                bytes[bytes.Length - 1] = 3;
             }
 
             return bytes;
@@ -138,11 +138,11 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             byte[] HeadersMessage = new byte[7];
             HeadersMessage[0] = Convert.ToByte(len / 256);
             HeadersMessage[1] = Convert.ToByte(len % 256);
-            HeadersMessage[2] = Convert.ToByte(0x3C);
-            HeadersMessage[3] = Convert.ToByte(0x00);
-            HeadersMessage[4] = Convert.ToByte(0x00);
-            HeadersMessage[5] = Convert.ToByte(0x00);
-            HeadersMessage[6] = Convert.ToByte(0x01);
+            HeadersMessage[2] = 0x3C;
+            HeadersMessage[3] = 0x00;
+            HeadersMessage[4] = 0x00;
+            HeadersMessage[5] = 0x00;
+            HeadersMessage[6] = 0x01;
 
             for (int i = 0; i < messageInBytes.Length; i++)
             {
@@ -150,7 +150,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             }
             if (_configurationSocketServer.ExistsCharacterEndMessage)
             {
-                bytes[bytes.Length - 1] = Convert.ToByte(3);
+                bytes[bytes.Length - 1] = 3;
             }
            
             bytes = HexEncoding.ConcatenateByteArrays(HeadersMessage, bytes);
