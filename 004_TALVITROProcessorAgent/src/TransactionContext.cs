@@ -239,9 +239,9 @@ namespace TALVITRO.ProcessorAgent
         /// Returns every product row containing all pattern keys with exactly equal values
         /// (ordinal, case-sensitive). An empty pattern matches every row.
         /// </summary>
-        public static Dictionary<string, string>[] SearchList(List<Dictionary<string, string>> ProductsLis, Dictionary<string, string> searchPattern)
+        public static Dictionary<string, string>[] SearchList(List<Dictionary<string, string>> ProductsList, Dictionary<string, string> searchPattern)
         {
-            return ProductsLis
+            return ProductsList
                 .FindAll(
                     t =>
                     {
@@ -408,7 +408,7 @@ namespace TALVITRO.ProcessorAgent
                 // Parameters marked not mappable are removed so they do not take part in matching.
                 dicTemp = ClearDictionary(dicTemp);
 
-                Dictionary<string, string>[] rowCollection = TALVITRO.ProcessorAgent.TransactionContext.SearchList(ListProducts, dicTemp);
+                Dictionary<string, string>[] rowCollection = SearchList(ListProducts, dicTemp);
 
                 if (rowCollection.Length == 0)
                 {
@@ -416,7 +416,7 @@ namespace TALVITRO.ProcessorAgent
                     dicTemp["Monto"] = double.Parse("0", CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                     // Falls back to rows stored with Monto "0", i.e. products whose SKU does not
                     // depend on the amount.
-                    rowCollection = TALVITRO.ProcessorAgent.TransactionContext.SearchList(ListProducts, dicTemp);
+                    rowCollection = SearchList(ListProducts, dicTemp);
                 }
                 //si no se encuentra ninguna coincidencia envia vacio tal cual se hacia anteriormente.
                 if (rowCollection.Length != 0)

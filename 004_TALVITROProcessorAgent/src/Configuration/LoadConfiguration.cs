@@ -17,7 +17,7 @@ namespace TALVITRO.ProcessorAgent.Configuration
     /// </summary>
     public class LoadConfiguration
     {
-        private static ILog pLogger;
+        private static ILog _Logger;
         private const bool DEFAULT_NOTIFY_BEHAVIOUR = false;
 
         private readonly string _configFileName;
@@ -34,7 +34,7 @@ namespace TALVITRO.ProcessorAgent.Configuration
         /// logger, so ReadConfiguration would fail on it.
         /// </summary>
         public LoadConfiguration(string configFileName)
-            : this(configFileName, DEFAULT_NOTIFY_BEHAVIOUR, pLogger)
+            : this(configFileName, DEFAULT_NOTIFY_BEHAVIOUR, _Logger)
         {
         }
 
@@ -43,7 +43,7 @@ namespace TALVITRO.ProcessorAgent.Configuration
             _configFileName = configFileName;
 
             // The logger is static, so the last instance built replaces it for every instance.
-            pLogger = logger;
+            _Logger = logger;
 
             // Read initial content
             ReadConfiguration();
@@ -56,10 +56,10 @@ namespace TALVITRO.ProcessorAgent.Configuration
         {
             // The path given is the watched directory and the filter narrows it to xml files; only
             // last-write changes raise events.
-            fileWatcher = new FileSystemWatcher(_configFileName);
+            fileWatcher = new FileSystemWatcher(_configFileName)
             {
-                fileWatcher.NotifyFilter = NotifyFilters.LastWrite;
-                fileWatcher.Filter = "*.xml";
+                NotifyFilter = NotifyFilters.LastWrite,
+                Filter = "*.xml"
             };
 
             fileWatcher.Changed += fileWatcher_Changed;
@@ -73,7 +73,7 @@ namespace TALVITRO.ProcessorAgent.Configuration
             // reloaded values, and none sees them cleared while the files are read.
             ConfigurationAgentSettings.Instance.Load();
             Settings = ConfigurationAgentSettings.Instance;
-            pLogger.LogInfo("Se inicializo la configuración versión:" + Settings.Version);
+            _Logger.LogInfo("Se inicializo la configuración versión:" + Settings.Version);
         }
 
         /// <summary>

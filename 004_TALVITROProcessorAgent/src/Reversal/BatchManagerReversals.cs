@@ -12,13 +12,13 @@ namespace TALVITRO.ProcessorAgent.Reversal
 {
     public class BatchManagerReversals:BatchHandler
     {
-        private readonly ConfigurationAgentSettings _pConfigurationAgentSettings;        
+        private readonly ConfigurationAgentSettings _ConfigurationAgentSettings;        
         private ClientServiceFactory _ClientServiceFactory;
 
         public BatchManagerReversals(ConfigurationAgentSettings pConfigurationAgentSettings, ILog pLogger,int interval) : base(pLogger, new TimeSpan(0, 0, 0), new TimeSpan(23, 59, 59), interval, true)
         {
-            this._pConfigurationAgentSettings = pConfigurationAgentSettings;            
-            this._ClientServiceFactory = new ClientServiceFactory(this._pConfigurationAgentSettings, pLogger);
+            this._ConfigurationAgentSettings = pConfigurationAgentSettings;            
+            this._ClientServiceFactory = new ClientServiceFactory(this._ConfigurationAgentSettings, pLogger);
         }
 
 
@@ -26,7 +26,7 @@ namespace TALVITRO.ProcessorAgent.Reversal
         {
             try
             {
-                foreach (var item in TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.GetReversals())
+                foreach (var item in ReversalPoolManager.GetReversals())
                 {
                     var reversal = item.Value;
                     if (reversal.transactionContext.TransactionID == AbstractTransactionContext.TransactionType.ADQ_SALE ||
@@ -38,13 +38,13 @@ namespace TALVITRO.ProcessorAgent.Reversal
                         if (transactionResult.ResponseCode==ResponseCodesEnum.Autorizado.GetHashCode().ToString().PadLeft(2, '0') ||
                             transactionResult.ResponseCode == ResponseCodesEnum.TramaNoValida.GetHashCode().ToString().PadLeft(2, '0'))
                         {
-                            TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.UnRegisterReversalHandler(reversal);
+                            ReversalPoolManager.UnRegisterReversalHandler(reversal);
                             break;
                         }
                     }
                     else
                     {
-                        TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.UnRegisterReversalHandler(reversal);
+                        ReversalPoolManager.UnRegisterReversalHandler(reversal);
                         break;
                     }
 

@@ -38,7 +38,7 @@ namespace TALVITRO.ProcessorAgent.Reversal
 
         public static bool IsEmpty()
         {
-            return _instance._items.Count > 0 ? false : true;
+            return _instance._items.Count == 0;
         }
         public static Dictionary<int,infoReversal>  GetReversals()
         {

@@ -41,7 +41,7 @@ namespace TALVITRO.ProcessorAgent.Services
             try
             {
                 
-                if (pTransactionContext.TransactionID == AbstractTransactionContext.TransactionType.ADQ_SALE && !TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.IsEmpty())
+                if (pTransactionContext.TransactionID == AbstractTransactionContext.TransactionType.ADQ_SALE && !ReversalPoolManager.IsEmpty())
                 {
                     if (this._Logger != null)
                     {
@@ -62,8 +62,7 @@ namespace TALVITRO.ProcessorAgent.Services
                     return transactionResultCommands;
                 }
                 ClientServiceFactory clientServiceFactory = new ClientServiceFactory(this._ConfigurationAgentSettings, this._Logger);
-                TransactionResult transactionResult = clientServiceFactory.Get(pTransactionContext).ProcessTransaction(pTransactionContext, transactionResultCommands);
-                result = transactionResult;
+                result = clientServiceFactory.Get(pTransactionContext).ProcessTransaction(pTransactionContext, transactionResultCommands);
                 pTransactionContext.AuthorizationNumber = result.AuthorizationNumber;
                 pTransactionContext.ResponseCode = result.ResponseCode;
                 pTransactionContext.ResponseMessage = result.ResponseMessage;
@@ -71,7 +70,7 @@ namespace TALVITRO.ProcessorAgent.Services
             }
             catch (SocketTimeoutException)
             {
-                TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.RegisterReversalHandler(new infoReversal() { transactionContext = pTransactionContext, transactionResult = transactionResultCommands });
+                ReversalPoolManager.RegisterReversalHandler(new infoReversal() { transactionContext = pTransactionContext, transactionResult = transactionResultCommands });
 
                 TransactionResult errorSocket = new TransactionResult();
                 errorSocket.ResponseCode = pTransactionContext.ResponseCode;
@@ -97,7 +96,7 @@ namespace TALVITRO.ProcessorAgent.Services
             {
                 if (result.ResponseCode.Equals("00"))
                 {
-                    TALVITRO.ProcessorAgent.Reversal.ReversalPoolManager.RegisterReversalHandler(new infoReversal() { transactionContext = pTransactionContext, transactionResult = transactionResultCommands });
+                    ReversalPoolManager.RegisterReversalHandler(new infoReversal() { transactionContext = pTransactionContext, transactionResult = transactionResultCommands });
                     result = new TransactionResult() { ResponseCode = "110", EncryptionBlock = result.EncryptionBlock };
                 }
 
