@@ -51,7 +51,7 @@ namespace TALVITRO.ProcessorAgent
             //Load Configuration
             LoadConfigurations();
             //Conectate TCP
-            LoadPinPandManager();
+            LoadPinPadManager();
             //Load Process Service
             LoadProcessingService();
             //Load Listener Socket
@@ -70,7 +70,7 @@ namespace TALVITRO.ProcessorAgent
             _configurationAgentSettings = configurationLoad.Settings;
         }
 
-        private void LoadPinPandManager()
+        private void LoadPinPadManager()
         {
             _pinPadManager = new PinPadManager(this._configurationAgentSettings, _Logger);
         }

@@ -99,7 +99,7 @@ namespace TALVITRO.ProcessorAgent.BatchModel
         /// Reapplies the interval and starts the timer only when enabled, otherwise it logs that
         /// the batch is disabled.
         /// </summary>
-        public void RestarTimer()
+        public void RestartTimer()
         {
             try
             {

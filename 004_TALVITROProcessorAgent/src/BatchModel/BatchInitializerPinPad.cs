@@ -23,7 +23,7 @@ namespace TALVITRO.ProcessorAgent.BatchModel
         /// </summary>
         protected override void ExecuteBatch()
         {
-            var transport = (Transport)PinPadManager.MainTransport;
+            var transport = PinPadManager.MainTransport;
             if (transport != null && !transport.IsOpen())
             {
                 transport.OpenPort();

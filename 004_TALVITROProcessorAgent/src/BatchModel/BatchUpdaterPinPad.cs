@@ -26,7 +26,7 @@ namespace TALVITRO.ProcessorAgent.BatchModel
         /// </summary>
         protected override void ExecuteBatch()
         {
-            var transport = (Transport)PinPadManager.MainTransport;
+            var transport = PinPadManager.MainTransport;
             var context = new TransactionContext();
             new SoftwareUpdateCommand(transport).Execute(_ConfigurationAgentSettings, context);
             new ParametersUpdateCommand(transport).Execute(_ConfigurationAgentSettings, context);

@@ -13,9 +13,9 @@ namespace TALVITRO.ProcessorAgent.PinPad
     {
         private ConfigurationAgentSettings _ConfigurationAgentSettings;
         private ILog _Logger;
-        private BatchInitializerPinPad _BathcInitializerPinPad;
+        private BatchInitializerPinPad _BatchInitializerPinPad;
         private BatchUpdaterPinPad _BatchUpdaterPinPad;
-        public static  object MainTransport {get;set;}
+        public static  Transport MainTransport {get;set;}
         public PinPadManager(ConfigurationAgentSettings pConfigurationAgentSettings, ILog pLogger)
         {
             this._ConfigurationAgentSettings = pConfigurationAgentSettings;
