@@ -10,7 +10,7 @@ namespace TALVITRO.TransactionAPI
     public class Processor : IDisposable
     {
         private readonly ConfigurationApiSettings _ConfigurationApiSettings;
-        private TransactionServiceSocketClient _ITransactionServiceClient;
+        private TransactionServiceSocketClient _TransactionServiceSocketClient;
         public ILog _Logger;
 
         public Processor(ConfigurationApiSettings pConfigurationApiSettings, ILog logger)
@@ -24,7 +24,7 @@ namespace TALVITRO.TransactionAPI
         {
             // One socket client is created per Processor and reused; each call replaces its stored
             // context, so concurrent calls on the same Processor share state.
-            _ITransactionServiceClient = new TransactionServiceSocketClient(_ConfigurationApiSettings, _Logger);
+            _TransactionServiceSocketClient = new TransactionServiceSocketClient(_ConfigurationApiSettings, _Logger);
         }
 
         /// <summary>
@@ -36,17 +36,17 @@ namespace TALVITRO.TransactionAPI
         {
             try
             {
-                _ITransactionServiceClient.ProcessTransaction(pTransactionContext);
+                _TransactionServiceSocketClient.ProcessTransaction(pTransactionContext);
                 // The returned result is the object the client set on the caller's context, or
                 // null when no complete message was parsed.
-                return _ITransactionServiceClient._TransactionContext.Result;
+                return _TransactionServiceSocketClient._TransactionContext.Result;
             }
             catch (Exception)
             {
-                _ITransactionServiceClient._TransactionContext.Result = new TransactionResult("112");
-                _ITransactionServiceClient._TransactionContext.Result.ResponseCodeDescription = "ProcessorAgent no Responde";
-                _ITransactionServiceClient._TransactionContext.Result.ResponseCode = "112";
-                return _ITransactionServiceClient._TransactionContext.Result;
+                _TransactionServiceSocketClient._TransactionContext.Result = new TransactionResult("112");
+                _TransactionServiceSocketClient._TransactionContext.Result.ResponseCodeDescription = "ProcessorAgent no Responde";
+                _TransactionServiceSocketClient._TransactionContext.Result.ResponseCode = "112";
+                return _TransactionServiceSocketClient._TransactionContext.Result;
             }
         }
 

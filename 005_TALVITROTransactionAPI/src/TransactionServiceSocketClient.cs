@@ -81,7 +81,7 @@ namespace TALVITRO.TransactionAPI
                     _socket.Shutdown(SocketShutdown.Both);
                 }
                 _socket.Close();
-                _Logger.LogWarning(String.Format("Socket cliente desconectado."));
+                _Logger.LogWarning("Socket cliente desconectado.");
             }
         }
 
@@ -176,8 +176,8 @@ namespace TALVITRO.TransactionAPI
 
                 if (index >=  0)
                 {
-                    var _buticos = new byte[index + 1];
-                    Buffer.BlockCopy(_buffer, 0, _buticos, 0, index + 1);
+                    var _trama = new byte[index + 1];
+                    Buffer.BlockCopy(_buffer, 0, _trama, 0, index + 1);
                     // Bytes beyond the first frame are carried to the start of a new buffer, and
                     // the loop repeats only if they exist; they are read as the next frame.
                     if (_bytesRead > index + 1)
@@ -194,7 +194,7 @@ namespace TALVITRO.TransactionAPI
                         _buffer = new byte[DEFAULT_BUFFER_SIZE];
                         _bytesRead = 0;
                     }
-                    ProcessCompletedMessages(_buticos);
+                    ProcessCompletedMessages(_trama);
                 }
             }
             while ((index < 0) || _bytesRead > 0);
@@ -292,7 +292,7 @@ namespace TALVITRO.TransactionAPI
             Encoding.ASCII.GetBytes(szData, 0, szData.Length, ASCIIBytes, 2); // Copiar mensaje
 
             // Delimitador
-            ASCIIBytes[ASCIIBytes.Length - 1] = 0x03;
+            ASCIIBytes[ASCIIBytes.Length - 1] = ASCII_SEPARADOR_FIN_MSG;
             return ASCIIBytes;
 
         }
