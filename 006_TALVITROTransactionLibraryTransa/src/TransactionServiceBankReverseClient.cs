@@ -143,7 +143,7 @@ namespace TALVITRO.TransactionLibrary.Transactions
             socket_cliente.Disconnect();
             if (transactionBankMessageRes.Fields.Contains(39) && transactionBankMessageRes.Fields[39].Value != null)
             {
-                transactionBankResult.ResponseCode = transactionBankMessageRes.Fields[39].Value.ToString(); ;
+                transactionBankResult.ResponseCode = transactionBankMessageRes.Fields[39].Value.ToString();
             }
             if (transactionBankMessageRes.Fields.Contains(62) && transactionBankMessageRes.Fields[62].Value != null)
             {

@@ -77,12 +77,12 @@ namespace TALVITRO.TransactionLibrary.Transactions
             // in three digits, padded with zeros and followed by the ticket number, for 12 characters
             // in total. For example, on day 45 of 2024 with ticket 123, "4" + "045" is padded to
             // "404500000" and then "123" is appended, giving "404500000123".
-            var date = localDate.ToString("%y");
-            date = date[1] + localDate.DayOfYear.ToString("000");
+            var refnum = localDate.ToString("%y");
+            refnum = refnum[1] + localDate.DayOfYear.ToString("000");
             // When the ticket has more than eight digits, the prefix is already longer than the pad
             // width, and the reference exceeds 12 characters.
-            date = date.PadRight((12 - pTransactionContext.NoTicket.ToString().Length), '0');
-            transactionBankMessageReq.Fields.Add(37, date + pTransactionContext.NoTicket);
+            refnum = refnum.PadRight((12 - pTransactionContext.NoTicket.ToString().Length), '0');
+            transactionBankMessageReq.Fields.Add(37, refnum + pTransactionContext.NoTicket);
 
             if (pTransactionCommandResult != null && !String.IsNullOrEmpty(pTransactionCommandResult.PinpadSerialNumber))
             {
@@ -173,7 +173,7 @@ namespace TALVITRO.TransactionLibrary.Transactions
                 // On a send or receive failure, the reversal data is stored before rethrowing,
                 // because the acquirer may have authorized the sale even though no reply arrived.
                 pTransactionContext.ReversalDateTime = localDate;
-                pTransactionContext.ReversalRRN = date + pTransactionContext.NoTicket;
+                pTransactionContext.ReversalRRN = refnum + pTransactionContext.NoTicket;
                 pTransactionContext.ResponseCode = "109";
                 throw new SocketTimeoutException(anException.Message);
             }
@@ -186,7 +186,7 @@ namespace TALVITRO.TransactionLibrary.Transactions
             }
             if (transactionBankMessageRes.Fields.Contains(39) && transactionBankMessageRes.Fields[39].Value != null)
             {
-                transactionBankResult.ResponseCode = transactionBankMessageRes.Fields[39].Value.ToString(); ;
+                transactionBankResult.ResponseCode = transactionBankMessageRes.Fields[39].Value.ToString();
             }
             if (transactionBankMessageRes.Fields.Contains(56) && transactionBankMessageRes.Fields[56].Value != null)
             {
@@ -250,7 +250,7 @@ namespace TALVITRO.TransactionLibrary.Transactions
             // The reversal data is also saved on success, so an approved sale can still be
             // reversed.
             pTransactionContext.ReversalDateTime = localDate;
-            pTransactionContext.ReversalRRN = date + pTransactionContext.NoTicket;
+            pTransactionContext.ReversalRRN = refnum + pTransactionContext.NoTicket;
             return transactionBankResult;
         }
 

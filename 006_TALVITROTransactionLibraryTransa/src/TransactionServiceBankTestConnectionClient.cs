@@ -64,11 +64,11 @@ namespace TALVITRO.TransactionLibrary.Transactions
 
             // This reference is built the same way as in the sale flow: last digit of the year,
             // day of the year in three digits, zero padding, then the ticket number.
-            var date = localDate.ToString("%y");
-            date = date[1] + localDate.DayOfYear.ToString("000");
-            date = date.PadRight((12 - pTransactionContext.NoTicket.ToString().Length), '0');
+            var refnum = localDate.ToString("%y");
+            refnum = refnum[1] + localDate.DayOfYear.ToString("000");
+            refnum = refnum.PadRight((12 - pTransactionContext.NoTicket.ToString().Length), '0');
 
-            transactionBankMessageReq.Fields.Add(37, date + pTransactionContext.NoTicket);
+            transactionBankMessageReq.Fields.Add(37, refnum + pTransactionContext.NoTicket);
 
             // A fixed "99" is sent in field 39 of the request.
             transactionBankMessageReq.Fields.Add(39, "99");
@@ -125,7 +125,7 @@ namespace TALVITRO.TransactionLibrary.Transactions
             socket_cliente.Disconnect();
             if (transactionBankMessageRes.Fields.Contains(39) && transactionBankMessageRes.Fields[39].Value != null)
             {
-                transactionBankResult.ResponseCode = transactionBankMessageRes.Fields[39].Value.ToString(); ;
+                transactionBankResult.ResponseCode = transactionBankMessageRes.Fields[39].Value.ToString();
             }
             if (transactionBankMessageRes.Fields.Contains(62) && transactionBankMessageRes.Fields[62].Value != null)
             {

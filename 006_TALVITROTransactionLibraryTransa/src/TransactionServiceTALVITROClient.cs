@@ -231,7 +231,7 @@ namespace TALVITRO.TransactionLibrary.Transactions
             }
             if (transactionTALVITROMessageRes.Fields.Contains(39) && transactionTALVITROMessageRes.Fields[39].Value != null)
             {
-                transactionTALVITROResult.ResponseCode = transactionTALVITROMessageRes.Fields[39].Value.ToString(); ;
+                transactionTALVITROResult.ResponseCode = transactionTALVITROMessageRes.Fields[39].Value.ToString();
             }
             if (transactionTALVITROMessageRes.Fields.Contains(4) && transactionTALVITROMessageRes.Fields[4].Value != null)
             {
