@@ -66,25 +66,33 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             {
                 _inactivityTimer.Stop();
                 log.LogWarning(string.Format("El cliente <{0}>, {1} ha cerrado la conexion.", SocketConnectionId, _remoteEndPoint));
-                if (_socket != null)
-                {
-                    // A reset connection throws on Shutdown; it is closed all the same.
-                    try
-                    {
-                        _socket.Shutdown(SocketShutdown.Both);
-                    }
-                    catch (SocketException)
-                    {
-                    }
-                    _socket.Close();
-                }
-                _socket = null;
-                SocketPoolManager.UnRegisterSocketHandler(this);
+                CloseSocket();
             }
             catch (Exception ex)
             {
                 this.log.LogError(ex.ToString());
             }
+        }
+
+        /// <summary>
+        /// Closes the socket and unregisters the handler, on a client's close or on inactivity.
+        /// </summary>
+        private void CloseSocket()
+        {
+            if (_socket != null)
+            {
+                // A reset connection throws on Shutdown; it is closed all the same.
+                try
+                {
+                    _socket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException)
+                {
+                }
+                _socket.Close();
+            }
+            _socket = null;
+            SocketPoolManager.UnRegisterSocketHandler(this);
         }
 
         /// <summary>
@@ -351,19 +359,7 @@ namespace TALVITRO.ProcessorAgent.SocketListener.socket
             {
                 this._inactivityTimer.Stop();
                 this.log.LogInfo(string.Format("La conexion <{0}>, {1} se ha cerrado por inactividad.", this.SocketConnectionId, this._remoteEndPoint));
-                if (_socket != null)
-                {
-                    try
-                    {
-                        _socket.Shutdown(SocketShutdown.Both);
-                    }
-                    catch (SocketException)
-                    {
-                    }
-                    _socket.Close();
-                }
-                this._socket = null;
-                SocketPoolManager.UnRegisterSocketHandler(this);
+                CloseSocket();
             }
             catch (Exception ex)
             {
